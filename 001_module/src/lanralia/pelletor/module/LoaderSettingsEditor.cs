@@ -1,0 +1,39 @@
+using ARMAZ.Loader;
+using UnityEditor;
+using UnityEngine;
+
+namespace lanralia.pelletor.module
+{
+    public class LoaderSettingsEditor : Editor
+    {
+        public const string LoadFromMenuLabel = "ARMaz/Development Kit/Load From AssetBundle";
+        public const string RefreshAssetBundleLabel = "ARMaz/Development Kit/Refresh AssetBundle Label";
+        
+        /// <summary>
+        /// Flips the menu check mark and saves the new state, so it survives editor restarts.
+        /// </summary>
+        public static void LoadModeSet()
+        {
+            var bChecked = Menu.GetChecked(LoadFromMenuLabel);
+            bChecked = !bChecked;
+            Menu.SetChecked(LoadFromMenuLabel, bChecked);
+            // The key ends with a space; InitLoadModeSet must read exactly the same string.
+            EditorPrefs.SetBool("LOAD_FROM_ASSET_BUNDLE ", bChecked);
+        }
+
+        /// <summary>
+        /// Copies the saved state back onto the menu check mark. Always returns true.
+        /// </summary>
+        public static bool InitLoadModeSet()
+        {
+            var bChecked = EditorPrefs.GetBool("LOAD_FROM_ASSET_BUNDLE ");
+            Menu.SetChecked(LoadFromMenuLabel, bChecked);
+            return true;
+        }
+        
+        public static void RefreshBundleLabel()
+        {
+            BuildHelper.SetAssetBundleLabelAll();
+        }
+    }
+}

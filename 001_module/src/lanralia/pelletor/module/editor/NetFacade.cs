@@ -1,0 +1,199 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Text;
+using Cysharp.Threading.Tasks;
+using Newtonsoft.Json;
+using UnityEngine;
+using UnityEngine.Networking;
+
+namespace lanralia.pelletor.module.editor
+{   
+    public static class Constant
+    {
+        /// <summary>
+        /// Reads the first line of host.txt in the module package, so a local file can override the
+        /// service host. With no file or an empty file it falls back to the default.
+        /// </summary>
+        public static string Host
+        {
+            get
+            {
+                var path = ModuleSettings.Instance.ModulePackagePath() + "/host.txt";
+                if (File.Exists(path))
+                {
+                    var read = File.ReadAllLines(path);
+                    if (read != null && read.Length > 0)
+                    {
+                        return read[0];
+                    }
+                }
+
+                //默认上线url
+                return "https://portal.example";
+            }
+        }
+    }
+
+    /// <summary>
+    /// Downloads a single map file at a time. The callbacks and request belong to the current run
+    /// and are cleared when it ends.
+    /// </summary>
+    public class NetDataDownload
+    {
+        private NetMapInfo m_MapInfo;
+        private System.Action<float, string> m_onProgress;
+        private System.Action<NetMapInfo, List<string>> m_onFinish;
+
+        private bool m_isUploading = false;
+        private UnityWebRequest m_currentRequest;
+
+        public async UniTask Begin(NetMapInfo mapEntry, System.Action<float, string> onProgress,
+            System.Action<NetMapInfo, List<string>> onFinish)
+        {
+            m_MapInfo = mapEntry;
+            m_onProgress = onProgress;
+            m_onFinish = onFinish;
+            m_isUploading = true;
+            List<string> destFolders = new List<string>();
+            if (!string.IsNullOrEmpty(mapEntry.fileUrl))
+            {
+                var fullPath = ModuleSettings.Instance.PointCloudMapPath() + "/" + mapEntry.GetFileName();
+                var result = await Send(mapEntry.fileUrl, fullPath);
+                if (result)
+                {
+                    Debug.Log("下载地图文件(" + fullPath + ")");
+                }
+                else
+                {
+                    // Send has already disposed the request here, so its code and error are read
+                    // from a disposed object.
+                    Debug.LogError(
+                        $"下载文件网络请求失败，Code:{m_currentRequest.responseCode}\n {m_currentRequest.error}\n url:{mapEntry.fileUrl}\n filePath{fullPath}");
+                }
+            }
+
+            // onFinish runs whether or not the download worked, and destFolders is always empty.
+            m_onFinish?.Invoke(m_MapInfo, destFolders);
+            m_MapInfo = null;
+            m_onProgress = null;
+            m_onFinish = null;
+            m_isUploading = false;
+        }
+
+        /// <summary>
+        /// Aborting makes the awaited Send finish as a failure. removeFileOnAbort removes the
+        /// partial .tmp file.
+        /// </summary>
+        public void Stop()
+        {
+            if (m_isUploading)
+            {
+                if (m_currentRequest != null && !m_currentRequest.isDone)
+                {
+                    m_currentRequest.Abort();
+                    m_currentRequest = null;
+                }
+
+                m_isUploading = false;
+            }
+        }
+
+        private async UniTask<bool> Send(string url, string filePath)
+        {
+            var fileName = Path.GetFileName(filePath);
+            m_onProgress?.Invoke(0f, fileName);
+            // The download goes to a .tmp file and replaces the target only after success, so a
+            // failed or aborted run never leaves a truncated map under the real name.
+            var tmpPath = filePath + ".tmp";
+            var handler = new DownloadHandlerFile(tmpPath);
+            handler.removeFileOnAbort = true;
+            using (m_currentRequest = UnityWebRequest.Get(url))
+            {
+                var progress = Progress.Create<float>(value => { m_onProgress?.Invoke(value, fileName); });
+                m_currentRequest.downloadHandler = handler;
+                await m_currentRequest.SendWebRequest().ToUniTask(progress);
+                if (m_currentRequest.result == UnityWebRequest.Result.Success)
+                {
+                    m_onProgress?.Invoke(1f, fileName);
+                    if (File.Exists(filePath))
+                    {
+                        File.Delete(filePath);
+                    }
+
+                    if (File.Exists(tmpPath))
+                    {
+                        File.Move(tmpPath, filePath);
+                    }
+                }
+                else
+                {
+                    m_onProgress?.Invoke(0f, "下载 " + fileName + " 发生错误，停止下载。");
+                    return false;
+                }
+            }
+
+            m_currentRequest = null;
+            return true;
+        }
+    }
+
+    public class NetDataUpload
+    {
+        /// <summary>
+        /// Posts the file to stsData.host as a signed form. The key is dir + new GUID + "_" + file
+        /// name, so repeated uploads of one file never share a key. Returns whether the status was
+        /// 200, and the key.
+        /// </summary>
+        public static async UniTask<(bool, string)> UploadFile(STSData stsData, string fileFullPath)
+        {
+            var form = new MultipartFormDataContent();
+            // The boundary is stored quoted by default. The quotes are stripped because some
+            // servers reject a quoted boundary.
+            var boundary = form.Headers.ContentType.Parameters.ElementAt(0).Value;
+            form.Headers.ContentType.Parameters.ElementAt(0).Value = boundary.Trim('"');
+
+            var contents = File.ReadAllBytes(fileFullPath);
+            var fileKey = string.Format("{0}{1}_{2}", stsData.dir, System.Guid.NewGuid(),
+                Path.GetFileName(fileFullPath));
+            // success_action_status 200 makes storage answer 200, which is the code checked below.
+            form.Add(new ByteArrayContent(Encoding.UTF8.GetBytes("200")), quote("success_action_status"));
+            form.Add(new ByteArrayContent(Encoding.UTF8.GetBytes(stsData.security_token)),
+                quote("x-oss-security-token"));
+            form.Add(new ByteArrayContent(Encoding.UTF8.GetBytes(fileKey)), quote("key"));
+            form.Add(new ByteArrayContent(Encoding.UTF8.GetBytes(stsData.policy)), quote("policy"));
+            form.Add(new ByteArrayContent(Encoding.UTF8.GetBytes(stsData.version)), quote("x-oss-signature-version"));
+            form.Add(new ByteArrayContent(Encoding.UTF8.GetBytes(stsData.x_oss_credential)), quote("x-oss-credential"));
+            form.Add(new ByteArrayContent(Encoding.UTF8.GetBytes(stsData.x_oss_date)), quote("x-oss-date"));
+            form.Add(new ByteArrayContent(Encoding.UTF8.GetBytes(stsData.signature)), quote("x-oss-signature"));
+            // The file part must come last, since storage ignores form fields that follow it.
+            form.Add(new ByteArrayContent(contents), quote("file"));
+
+            var httpClient = new HttpClient();
+
+            var response = await httpClient.PostAsync(stsData.host, form);
+
+            if ((int)response.StatusCode == 200)
+            {
+                Debug.Log("文件上传成功 " + fileFullPath);
+                Debug.Log("file key " + fileKey);
+            }
+            else
+            {
+                Debug.LogError("文件上传失败 " + fileFullPath);
+            }
+
+            return ((int)response.StatusCode == 200, fileKey);
+        }
+
+        /// <summary>
+        /// Field names are wrapped in quotes to build the form-data name parameter.
+        /// </summary>
+        private static string quote(string value)
+        {
+            return "\"" + value + "\"";
+        }
+    }
+}
