@@ -57,6 +57,7 @@ public class BuildModuleWindow : EditorWindow
         };
 
         Button exportBtn = root.Q<Button>("export_module_package");
+        exportBtn.clicked += lanralia.pelletor.module.editor.DevSourceTemplateHelper.ExportDevTemplate;
 
     }
 

@@ -150,7 +150,7 @@ namespace lanralia.pelletor.module
         {
             // 情况1：正常值 → 直接反序列化
             if (reader.TokenType == JsonToken.String && 
-                Enum.TryParse<T>(reader.Value.ToString(), ignoreCase: true, out var value))
+                Enum.TryParse<T>(reader.Value.ToString(), ignoreCase: true, out var value) && Enum.IsDefined(typeof(T), value))
             {
                 return value;
             }

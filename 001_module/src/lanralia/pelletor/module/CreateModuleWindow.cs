@@ -1,6 +1,5 @@
 using System.IO;
 using System.Text.RegularExpressions;
-using ARMAZ.Loader;
 using Cysharp.Threading.Tasks;
 using lanralia.pelletor.module.editor;
 using UnityEditor;

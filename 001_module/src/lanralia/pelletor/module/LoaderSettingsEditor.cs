@@ -1,4 +1,3 @@
-using ARMAZ.Loader;
 using UnityEditor;
 using UnityEngine;
 
@@ -12,6 +11,7 @@ namespace lanralia.pelletor.module
         /// <summary>
         /// Flips the menu check mark and saves the new state, so it survives editor restarts.
         /// </summary>
+        [MenuItem(LoadFromMenuLabel)]
         public static void LoadModeSet()
         {
             var bChecked = Menu.GetChecked(LoadFromMenuLabel);
@@ -24,6 +24,7 @@ namespace lanralia.pelletor.module
         /// <summary>
         /// Copies the saved state back onto the menu check mark. Always returns true.
         /// </summary>
+        [MenuItem(LoadFromMenuLabel, true)]
         public static bool InitLoadModeSet()
         {
             var bChecked = EditorPrefs.GetBool("LOAD_FROM_ASSET_BUNDLE ");
@@ -31,6 +32,7 @@ namespace lanralia.pelletor.module
             return true;
         }
         
+        [MenuItem(RefreshAssetBundleLabel)]
         public static void RefreshBundleLabel()
         {
             BuildHelper.SetAssetBundleLabelAll();

@@ -88,9 +88,9 @@ namespace lanralia.pelletor.module
             }
 
             m_templateVE = root.Q<VisualElement>("template_ve");
-            // The template section is shown only for Poi modules; OnChangedModuleType applies the
+            // The template section is shown only for Template modules; OnChangedModuleType applies the
             // same rule when the type changes.
-            if (m_moduleType.index == (int)ModuleType.Poi)
+            if (m_moduleType.index == (int)ModuleType.Template)
             {
                 m_templateVE.style.display = DisplayStyle.Flex;
             } else
@@ -204,7 +204,7 @@ namespace lanralia.pelletor.module
             m_so.FindProperty("ModuleType").enumValueIndex = idx;
             m_so.ApplyModifiedProperties();
 
-            if (evt.newValue.Equals(ModuleType.Poi.ToString()))
+            if (evt.newValue.Equals(ModuleType.Template.ToString()))
             {
                 m_templateVE.style.display = DisplayStyle.Flex;
             } else

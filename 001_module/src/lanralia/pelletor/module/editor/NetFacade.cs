@@ -38,6 +38,124 @@ namespace lanralia.pelletor.module.editor
     }
 
     /// <summary>
+    /// Requests to the content portal at Constant.Host. Signed-in calls carry the token kept in
+    /// EditorPrefs "LANRALIA_TOKEN". A request that cannot be made answers a response whose code
+    /// is -1 and whose msg says why, so callers never get null.
+    /// </summary>
+    public static class NetHelper
+    {
+        private const string TokenKey = "LANRALIA_TOKEN";
+        private const string OrgInfoPath = "/api/auth/organizations";
+        private const string TokenPath = "/api/auth/token";
+        private const string DetailInfoPath = "/api/user/detail";
+        private const string CheckIdentPath = "/api/modules/check";
+        private const string ProjectListPath = "/api/projects";
+        private const string SpaceListPath = "/api/spaces";
+        private const string SceneListPath = "/api/scenes";
+        private const string PoiListPath = "/api/pois";
+        private const string STSPath = "/api/storage/sts";
+        private const string FileURLPath = "/api/storage/url";
+        private const string ModuleDataPath = "/api/modules";
+        private const string BindPoiPath = "/api/modules/bind";
+
+        private static readonly HttpClient s_Client = new HttpClient();
+
+        public static UniTask<NetResponseOrgInfo> RequestOrgInfo(string userName, string password) =>
+            Send<NetResponseOrgInfo>(HttpMethod.Post, OrgInfoPath,
+                Json(new NetRequestOrgInfoData { userName = userName, password = password }));
+
+        public static UniTask<NetResponseToken> RequestToken(string userName, string password, string orgCode)
+        {
+            var req = new NetRequestToken
+            {
+                username = userName, password = password, organizationCode = orgCode, scope = "editor",
+                grant_type = "password"
+            };
+            var fields = JsonConvert.DeserializeObject<Dictionary<string, string>>(JsonConvert.SerializeObject(req));
+            return Send<NetResponseToken>(HttpMethod.Post, TokenPath, new FormUrlEncodedContent(fields));
+        }
+
+        public static UniTask<NetResponseDetailInfo> RequestDetailInfo() =>
+            Send<NetResponseDetailInfo>(HttpMethod.Get, DetailInfoPath);
+
+        /// <summary>
+        /// Signed in means the portal accepts the stored token. When it does not and showTips is
+        /// true, a dialog asks to sign in first.
+        /// </summary>
+        public static async UniTask GetLoginState(bool showTips, System.Action<bool> callback)
+        {
+            var isLogin = false;
+            if (!string.IsNullOrEmpty(UnityEditor.EditorPrefs.GetString(TokenKey)))
+            {
+                isLogin = (await RequestDetailInfo()).code == 1;
+            }
+
+            if (!isLogin && showTips)
+            {
+                UnityEditor.EditorUtility.DisplayDialog("提示!", "请先通过菜单ARMazPro/Account登录账号。", "确定");
+            }
+
+            callback?.Invoke(isLogin);
+        }
+
+        public static UniTask<NetResponseCheckModuleIdent> RequestCheckIdent(string ident) =>
+            Send<NetResponseCheckModuleIdent>(HttpMethod.Get, CheckIdentPath + Query("ident", ident));
+
+        public static UniTask<NetResponseProjectInfos> RequestProjectList() =>
+            Send<NetResponseProjectInfos>(HttpMethod.Get, ProjectListPath);
+
+        public static UniTask<NetResponseSpaceInfos> RequestSpaceList(string projectCode) =>
+            Send<NetResponseSpaceInfos>(HttpMethod.Get, SpaceListPath + Query("projectCode", projectCode));
+
+        public static UniTask<NetResponseSceneInfos> RequestSceneList(string spaceId) =>
+            Send<NetResponseSceneInfos>(HttpMethod.Get, SceneListPath + Query("spaceId", spaceId));
+
+        public static UniTask<NetResponsePoiInfos> RequestPoiList(string sceneId) =>
+            Send<NetResponsePoiInfos>(HttpMethod.Get, PoiListPath + Query("sceneId", sceneId));
+
+        public static UniTask<NetResponseSTS> RequestSTS() => Send<NetResponseSTS>(HttpMethod.Get, STSPath);
+
+        public static UniTask<NetResponseFileURL> RequestFileURL(string key) =>
+            Send<NetResponseFileURL>(HttpMethod.Get, FileURLPath + Query("key", key));
+
+        public static UniTask<NetResponseBase> UpdateModuleData(NetRequestUploadModuleFile data) =>
+            Send<NetResponseBase>(HttpMethod.Post, ModuleDataPath, Json(data));
+
+        public static UniTask<NetResponseBase> RequestBindPoi(NetRequestModuleBindPoi data) =>
+            Send<NetResponseBase>(HttpMethod.Post, BindPoiPath, Json(data));
+
+        private static string Query(string name, string value) =>
+            "?" + name + "=" + System.Uri.EscapeDataString(value ?? "");
+
+        private static HttpContent Json(object body) =>
+            new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
+
+        private static async UniTask<T> Send<T>(HttpMethod method, string path, HttpContent content = null)
+            where T : NetResponseBase, new()
+        {
+            try
+            {
+                using var request = new HttpRequestMessage(method, Constant.Host.TrimEnd('/') + path);
+                request.Content = content;
+                var token = UnityEditor.EditorPrefs.GetString(TokenKey);
+                if (!string.IsNullOrEmpty(token))
+                {
+                    request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+                }
+
+                using var response = await s_Client.SendAsync(request);
+                var body = await response.Content.ReadAsStringAsync();
+                var data = JsonConvert.DeserializeObject<T>(body);
+                return data ?? new T { code = (int)response.StatusCode, msg = "服务端返回数据为空。" };
+            }
+            catch (System.Exception e)
+            {
+                return new T { code = -1, msg = "网络请求失败：" + e.Message };
+            }
+        }
+    }
+
+    /// <summary>
     /// Downloads a single map file at a time. The callbacks and request belong to the current run
     /// and are cleared when it ends.
     /// </summary>

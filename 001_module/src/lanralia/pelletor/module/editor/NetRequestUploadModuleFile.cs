@@ -25,20 +25,20 @@ namespace lanralia.pelletor.module.editor
         public NetModuleFileInfo thumbnailFile;
 
         /// <summary>
-        /// Workbench and space gadget modules both map to TEMPLATE. Any other ModuleType value
+        /// Template and Story modules both map to TEMPLATE. Any other ModuleType value
         /// leaves programType unchanged.
         /// </summary>
         public void SetProgramType(ModuleType moduleTyep)
         {
             switch (moduleTyep)
             {
-                case ModuleType.WorkBench:
+                case ModuleType.Template:
                     programType = "TEMPLATE";
                     break;
-                case ModuleType.SpaceGadget:
+                case ModuleType.Story:
                     programType = "TEMPLATE";
                     break;
-                case ModuleType.Normal:
+                case ModuleType.Custom:
                     programType = "PERSONAL";
                     break;
             }

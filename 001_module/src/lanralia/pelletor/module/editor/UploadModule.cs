@@ -5,11 +5,9 @@ using System.Linq;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
-using lanralia.pelletor.engine.module;
 using UnityEditor;
 using UnityEngine;
 using UnityEngine.UIElements;
-using lanralia.pelletor.engine.foundation;
 using UnityEngine.Networking;
 using Cysharp.Threading.Tasks;
 using UnityEngine.Events;
@@ -123,15 +121,15 @@ namespace lanralia.pelletor.module.editor
             {
                 switch (cnfN.ModuleType)
                 {
-                    case ModuleType.Interactive:
+                    case ModuleType.Custom:
                         m_AllowBindPoi                      = true;
                         // The sync toggle is shown only once a project has been chosen, because
                         // binding needs the project's spaces.
                         m_SyncToggle.style.display = string.IsNullOrEmpty(m_ProjectField.value) ? DisplayStyle.None : DisplayStyle.Flex;
                         m_PoiPanel.style.display                    = m_SyncToggle.value ? DisplayStyle.Flex : DisplayStyle.None;
                         break;
-                    case ModuleType.Window2D:
-                    case ModuleType.Window3D:
+                    case ModuleType.Template:
+                    case ModuleType.Story:
                         m_AllowBindPoi                      = false;
                         m_SyncToggle.style.display = DisplayStyle.None;
                         m_PoiPanel.style.display                    = DisplayStyle.None;
@@ -179,7 +177,7 @@ namespace lanralia.pelletor.module.editor
             // reset and the point panel hidden to keep them consistent.
             m_SyncToggle.value               = false;
             m_PoiPanel.style.display         = DisplayStyle.None;
-            // m_AllowBindPoi was set by OnModuleField, so only Interactive modules get the sync
+            // m_AllowBindPoi was set by OnModuleField, so only Custom modules get the sync
             // toggle back after a project change.
             m_SyncToggle.style.display = m_AllowBindPoi ? DisplayStyle.Flex : DisplayStyle.None;
         }
@@ -381,15 +379,15 @@ namespace lanralia.pelletor.module.editor
                 netFileInfo.SetProgramType(cnf.ModuleType);
                 switch (cnf.ModuleType)
                 {
-                    case ModuleType.Interactive:
-                        // Interactive modules always use content format 0, Window3D modules use
-                        // 101, and Window2D modules use their template ident.
+                    case ModuleType.Custom:
+                        // Custom modules always use content format 0, Story modules use
+                        // 101, and Template modules use their template ident.
                         netFileInfo.SetContentFormat(0);
                         break;
-                    case ModuleType.Window2D:
+                    case ModuleType.Template:
                         netFileInfo.SetContentFormat(cnf.TemplateTypeIdent);
                         break;
-                    case ModuleType.Window3D:
+                    case ModuleType.Story:
                         netFileInfo.SetContentFormat(101);
                         break;
                 }
