@@ -1,7 +1,9 @@
 // Stand-in for glTFast's GltfImport and IDeferAgent (Unity's glTF importer): reads a glTF or GLB file with
-// SharpGLTF, makes one Material per glTF material and one GameObject per node of the main scene.
+// SharpGLTF, makes one Material per glTF material and one GameObject per node of the main scene (with a MeshRenderer
+// holding its mesh's materials).
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using GLTFast.Logging;
 using SharpGLTF.Schema2;
@@ -96,6 +98,9 @@ namespace GLTFast
             t.localPosition = new Vector3(-p.X, p.Y, p.Z);
             t.localRotation = new Quaternion(r.X, -r.Y, -r.Z, r.W);
             t.localScale = new Vector3(s.X, s.Y, s.Z);
+            if (node.Mesh != null)
+                go.AddComponent<MeshRenderer>().sharedMaterials = node.Mesh.Primitives.Where(pr => pr.Material != null)
+                    .Select(pr => materials[pr.Material.LogicalIndex]).ToArray();
             foreach (var child in node.VisualChildren) await Instantiate(child, t);
         }
     }

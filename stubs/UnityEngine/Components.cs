@@ -7,6 +7,7 @@ namespace UnityEngine
     public partial class Renderer : Component
     {
         public bool enabled { get => m_enabled; set => m_enabled = value; }
+        public Material[] sharedMaterials { get; set; } = Array.Empty<Material>();
     }
     public partial class MeshRenderer : Renderer { }
     public partial class SkinnedMeshRenderer : Renderer { }

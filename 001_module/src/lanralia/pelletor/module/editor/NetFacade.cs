@@ -183,6 +183,7 @@ namespace lanralia.pelletor.module.editor
                 if (result)
                 {
                     Debug.Log("下载地图文件(" + fullPath + ")");
+                    m_onFinish?.Invoke(m_MapInfo, destFolders);
                 }
                 else
                 {
@@ -193,8 +194,7 @@ namespace lanralia.pelletor.module.editor
                 }
             }
 
-            // onFinish runs whether or not the download worked, and destFolders is always empty.
-            m_onFinish?.Invoke(m_MapInfo, destFolders);
+            // onFinish runs only when the download worked; destFolders is always empty.
             m_MapInfo = null;
             m_onProgress = null;
             m_onFinish = null;
