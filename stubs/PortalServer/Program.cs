@@ -4,7 +4,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
@@ -41,6 +40,7 @@ namespace PortalServer
         public List<Scene> scenes = new();
         public List<Poi> pois = new();
         public List<Template> templates = new();
+        public Dictionary<string, string> modules = new(); // modules already held: ident -> owner scope
     }
 
     // personal: the organisation lookup answers 99999 and the token is asked with no organisation.
@@ -52,8 +52,8 @@ namespace PortalServer
     // mapFile: path of the map file relative to the data file, or none.
     public class Scene { public string id, name, space, mapFile; }
     public class Poi { public string id, name, scene; }
-    // folder: the template's module folder relative to the data file, served zipped as fileName.
-    public class Template { public string ident, moduleType, name, version, fileName, folder, description; }
+    // file: the zip that the editor's module export made, relative to the data file, served as fileName.
+    public class Template { public string ident, moduleType, name, version, fileName, file, description; }
 
     public class Portal
     {
@@ -77,6 +77,7 @@ namespace PortalServer
         {
             m_Data = JsonConvert.DeserializeObject<PortalData>(File.ReadAllText(dataFile));
             m_DataDir = Path.GetDirectoryName(Path.GetFullPath(dataFile));
+            foreach (var m in m_Data.modules) m_Modules[m.Key] = (m.Value, new JObject { ["programCode"] = m.Key });
         }
 
         public void Start(int port)
@@ -101,6 +102,10 @@ namespace PortalServer
         }
 
         public void Stop() => m_Listener?.Close();
+
+        // Read-only views of the saved module records and point bindings, for tests.
+        public JObject ModuleRecord(string code) => m_Modules.TryGetValue(code, out var m) ? m.body : null;
+        public JObject BindingOf(string poiId) => m_Bindings.GetValueOrDefault(poiId);
 
         private void Handle(HttpListenerContext ctx)
         {
@@ -252,33 +257,22 @@ namespace PortalServer
             })
         };
 
-        // The zip holds one top-level folder named after the zip, as the editor's import expects.
         private byte[] TemplateZip(string fileName)
         {
             var t = m_Data.templates.FirstOrDefault(e => e.fileName == fileName);
-            var folder = t == null ? null : Path.Combine(m_DataDir, t.folder);
-            if (folder == null || !Directory.Exists(folder)) return null;
-            using var ms = new MemoryStream();
-            using (var zip = new ZipArchive(ms, ZipArchiveMode.Create))
-            {
-                foreach (var file in Directory.GetFiles(folder, "*", SearchOption.AllDirectories))
-                {
-                    var entry = Path.GetFileNameWithoutExtension(fileName) + "/" + Path.GetRelativePath(folder, file).Replace('\\', '/');
-                    zip.CreateEntryFromFile(file, entry);
-                }
-            }
-
-            return ms.ToArray();
+            var file = t == null ? null : Path.Combine(m_DataDir, t.file);
+            return file == null || !File.Exists(file) ? null : File.ReadAllBytes(file);
         }
 
         private object MapInfo(Scene scene, string baseUrl)
         {
             var file = scene.mapFile == null ? null : new FileInfo(Path.Combine(m_DataDir, scene.mapFile));
-            if (file == null || !file.Exists) return null;
+            if (file == null) return null;
+            // A record whose file is gone from storage keeps its URL, which then answers 404.
             return new
             {
-                fileId = Convert.ToHexStringLower(MD5.HashData(File.ReadAllBytes(file.FullName))), fileName = file.Name,
-                fileType = file.Extension.TrimStart('.').ToUpperInvariant(), fileSize = file.Length.ToString(),
+                fileId = file.Exists ? Convert.ToHexStringLower(MD5.HashData(File.ReadAllBytes(file.FullName))) : null, fileName = file.Name,
+                fileType = file.Extension.TrimStart('.').ToUpperInvariant(), fileSize = file.Exists ? file.Length.ToString() : null,
                 fileUrl = baseUrl + MapsDir + Uri.EscapeDataString(scene.id) + "/" + Uri.EscapeDataString(file.Name)
             };
         }

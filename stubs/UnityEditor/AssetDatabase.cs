@@ -184,7 +184,9 @@ namespace UnityEditor
         // objects whose file changed on disk.
         public static void Refresh()
         {
-            foreach (string p in All("Assets")) Meta(p);
+            // As Unity does, an asset whose .meta repeats an older asset's guid (a copied folder) gets a new guid.
+            foreach (var g in All("Assets").Select(Meta).GroupBy(m => m.Guid).Where(g => g.Count() > 1))
+                foreach (var m in g.OrderBy(m => File.GetLastWriteTimeUtc(m.File)).Skip(1)) { m.NewGuid(); s_Guids[m.Guid] = m.Path; }
             foreach (string d in All("Assets").Prepend("Assets").Where(p => Directory.Exists(Full(p))))
                 foreach (string m in Directory.GetFiles(Full(d), "*.meta"))
                     if (!File.Exists(m[..^5]) && !Directory.Exists(m[..^5])) File.Delete(m);
@@ -244,6 +246,12 @@ namespace UnityEditor
             };
             System.IO.File.WriteAllText(File, $"fileFormatVersion: 2\nguid: {System.Guid.NewGuid():N}\n" + (folder ? "folderAsset: yes\n" : "") +
                 $"{importer}:\n  externalObjects: {{}}\n  userData: \n  assetBundleName: \n  assetBundleVariant: \n");
+        }
+
+        public void NewGuid()
+        {
+            Guid = System.Guid.NewGuid().ToString("N");
+            System.IO.File.WriteAllLines(File, System.IO.File.ReadAllLines(File).Select(l => l.StartsWith("guid:") ? "guid: " + Guid : l));
         }
 
         public void Read()
