@@ -44,9 +44,9 @@ namespace UnityEngine
         public override bool Equals(object other) => other is Object o ? this == o : other == null && IsNull(this);
         public override int GetHashCode() => m_id;
 
-        // Destroy acts at once here (Unity waits for the end of the frame).
-        public static void Destroy(Object obj) => DestroyImmediate(obj);
-        public static void Destroy(Object obj, float t) => DestroyImmediate(obj);
+        // Destroy acts at the end of the frame, as in Unity: at the next pump of the main thread (at once without one).
+        public static void Destroy(Object obj) { if (MainThread.IsInstalled) MainThread.Defer(() => DestroyImmediate(obj)); else DestroyImmediate(obj); }
+        public static void Destroy(Object obj, float t) => Destroy(obj);
         public static void DestroyImmediate(Object obj) => DestroyImmediate(obj, false);
         public static void DestroyImmediate(Object obj, bool allowDestroyingAssets)
         {
