@@ -179,10 +179,12 @@ namespace lanralia.pelletor.module.editor
                 // list read at the start of this call.
                 File.WriteAllText(fullPath, jsonStr);
                 
-                // The progress bar is cleared only here, on completion; the progress callback
+                // The progress bar is cleared here, on completion; the progress callback
                 // keeps redrawing it until then.
                 EditorUtility.ClearProgressBar();
             });
+            // A failed download never reaches the completion callback, so its bar is cleared here.
+            EditorUtility.ClearProgressBar();
         }
 
         private async void ShowBtnClicked()
