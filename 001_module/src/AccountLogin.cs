@@ -82,7 +82,7 @@ public class AccountLogin : EditorWindow
     private async void OnLoginBtn()
     {
         NetResponseOrgInfo orgResData = await NetHelper.RequestOrgInfo(m_UserName.value, m_Password.value);
-        if (orgResData.code == 1)
+        if (orgResData?.code == 1)
         {
             m_NetOrgInfoData = orgResData;
             if (m_NetOrgInfoData.data.Count > 1)
@@ -102,14 +102,14 @@ public class AccountLogin : EditorWindow
                 EditorUtility.DisplayDialog("错误！", "登录账号没有所属组织！", "确定");
             }
         }
-        else if (orgResData.code == 99999)
+        else if (orgResData?.code == 99999)
         {
             await RequestToken(m_UserName.value, m_Password.value, "");
         }
         else
         {
             EditorUtility.DisplayDialog("错误！", orgResData?.msg ?? "", "确定");
-            Debug.Log($"登录错误，错误编码:{orgResData?.code},错误消息:{orgResData.msg}");
+            Debug.Log($"登录错误，错误编码:{orgResData?.code},错误消息:{orgResData?.msg}");
         }
     }
 

@@ -50,12 +50,13 @@ public class ModuleHandleEditor : Editor
             Tools.hidden = m_Activate;
         };
 
-        // Subscribed every time the inspector is built, but removed only once in OnDestroy.
+        // Removed first, so an inspector built again stays subscribed once until OnDestroy.
+        PrefabUtility.prefabInstanceUpdated -= OnPrefabInstanceApplied;
         PrefabUtility.prefabInstanceUpdated += OnPrefabInstanceApplied;
 
         // Kept so that OnDestroy can put the tool visibility back to what it was before this
         // inspector changed it.
-        m_LastHidden = Tools.hidden;
+        if (!m_Activate) m_LastHidden = Tools.hidden;
         return root;
     }
 

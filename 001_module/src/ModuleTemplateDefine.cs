@@ -98,7 +98,7 @@ public static class ModuleTemplateDefine
                 ModuleTemplateTypeList _updateList
                     = JsonUtility.FromJson<ModuleTemplateTypeList>(jsonText);
                 // 不允许 覆盖 原本的数据
-                foreach (ModuleTemplateTypeEntry item in _updateList.PoiTemplateTypeList)
+                foreach (ModuleTemplateTypeEntry item in _updateList?.PoiTemplateTypeList ?? new List<ModuleTemplateTypeEntry>())
                 {
                     ModuleTemplateTypeEntry _entry = _list.PoiTemplateTypeList.Find((e) => e.TypeId == item.TypeId);
                     if (_entry == null)

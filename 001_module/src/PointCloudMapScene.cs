@@ -37,6 +37,8 @@ public static class PointCloudMapScene
     /// </summary>
     const string MapObjectName = "d5e04bcb-c304-4ffc-b16b-1b8d0f6616de";
     private static GameObject s_CurrentMapGameObj = null;
+    // The import behind the shown map; disposing it frees the map's meshes, materials and textures.
+    private static GltfImport s_CurrentGltf = null;
 
     public static System.Action<bool> MapListener;
 
@@ -78,6 +80,7 @@ public static class PointCloudMapScene
         if (!success)
         {
             UnityEngine.Debug.LogError($"加载点云地图GLB文件失败");
+            gltf.Dispose();
             return null;
         }
 
@@ -96,10 +99,12 @@ public static class PointCloudMapScene
         gltfParent.transform.localScale = Vector3.one;
 
         await gltf.InstantiateMainSceneAsync(gltfParent.transform);
+        s_CurrentGltf?.Dispose();
+        s_CurrentGltf = gltf;
 
-        // The map and all its children are hidden from the hierarchy and cannot be edited, so the
-        // user cannot pick or save them by hand.
-        SetFlags(gltfParent.transform, HideFlags.NotEditable | HideFlags.HideInHierarchy);
+        // The map and all its children are hidden from the hierarchy, cannot be edited and are not
+        // saved with the scene, so the user cannot pick or save them by hand.
+        SetFlags(gltfParent.transform, HideFlags.NotEditable | HideFlags.HideInHierarchy | HideFlags.DontSaveInEditor);
         return gltfParent;
     }
 
@@ -115,7 +120,8 @@ public static class PointCloudMapScene
 
     /// <summary>
     /// async void: exceptions from loading are not returned to the caller. The old map is destroyed
-    /// before the new file is checked.
+    /// before the new file is checked, and a map that finished loading meanwhile is destroyed when
+    /// this one replaces it.
     /// </summary>
     public async static void ShowMap(string fileName)
     {
@@ -123,9 +129,10 @@ public static class PointCloudMapScene
         string fullPath = ModuleSettings.Instance.PointCloudMapPath() + "/" + fileName;
         if (File.Exists(fullPath))
         {
-            s_CurrentMapGameObj = await LoadGLBMeshesWithMaterials(fullPath);
-            // Fires true even when loading failed and returned null.
-            MapListener?.Invoke(true);
+            GameObject map = await LoadGLBMeshesWithMaterials(fullPath);
+            if (s_CurrentMapGameObj != null) UnityEngine.Object.DestroyImmediate(s_CurrentMapGameObj);
+            s_CurrentMapGameObj = map;
+            MapListener?.Invoke(map != null);
         }
     }
 
@@ -135,6 +142,8 @@ public static class PointCloudMapScene
         {
             UnityEngine.Object.DestroyImmediate(s_CurrentMapGameObj);
         }
+        s_CurrentGltf?.Dispose();
+        s_CurrentGltf = null;
     }
 
 }

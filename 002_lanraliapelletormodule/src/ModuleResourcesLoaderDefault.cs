@@ -127,7 +127,8 @@ public class ModuleResourcesLoaderDefault : IResourceLoader
         AudioClip clip = null;
         var www = UnityWebRequestMultimedia.GetAudioClip(audioUriPath,
             AudioType.MPEG);
-        await www.SendWebRequest();
+        // A failed request makes the await throw; its result is checked below.
+        try { await www.SendWebRequest(); } catch (UnityWebRequestException) { }
         if (www.result == UnityWebRequest.Result.Success)
         {
             clip = DownloadHandlerAudioClip.GetContent(www);
@@ -158,7 +159,7 @@ public class ModuleResourcesLoaderDefault : IResourceLoader
                 string pathUri = path.StartsWith("file://") ? path : ("file://" + path);
                 using (UnityWebRequest request = UnityWebRequestTexture.GetTexture(pathUri))
                 {
-                    await request.SendWebRequest();
+                    try { await request.SendWebRequest(); } catch (UnityWebRequestException) { }
                     if (request.result != UnityWebRequest.Result.Success)
                     {
                         Debug.LogError("ModuleResourcesLoader 加载图片文件失败 " + path + " \n 错误：" + (request.error));

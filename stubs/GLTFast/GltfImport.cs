@@ -1,6 +1,7 @@
 // Stand-in for glTFast's GltfImport and IDeferAgent (Unity's glTF importer): reads a glTF or GLB file with
 // SharpGLTF, makes one Material per glTF material and one GameObject per node of the main scene (with a MeshRenderer
-// holding its mesh's materials).
+// holding its mesh's materials). Load(url) finishes on a later frame, as the real download does; Dispose destroys
+// the materials it made.
 using System;
 using System.IO;
 using System.Linq;
@@ -17,7 +18,7 @@ namespace GLTFast
         Task BreakPoint();
     }
 
-    public class GltfImport
+    public class GltfImport : IDisposable
     {
         readonly IDeferAgent deferAgent;
         readonly ConsoleLogger logger;
@@ -37,12 +38,20 @@ namespace GLTFast
         public Material GetMaterial(int index) => index >= 0 && index < materials.Length ? materials[index] : null;
 
         /// <summary>A plain path or a file: URL.</summary>
-        public Task<bool> Load(string url)
+        public async Task<bool> Load(string url)
         {
             var path = url;
             if (url != null && url.StartsWith("file:", StringComparison.OrdinalIgnoreCase))
                 path = Uri.TryCreate(url, UriKind.Absolute, out var uri) && uri.IsFile ? uri.LocalPath : url.Substring(5);
-            return Task.FromResult(Read(() => ModelRoot.Load(path), url));
+            await Task.Yield();
+            return Read(() => ModelRoot.Load(path), url);
+        }
+
+        public void Dispose()
+        {
+            foreach (var m in materials) UnityEngine.Object.DestroyImmediate(m);
+            materials = Array.Empty<Material>();
+            model = null;
         }
 
         /// <summary>GLB bytes; uri tells where files the GLB refers to are found.</summary>

@@ -1,5 +1,5 @@
 // Stand-in for UniTask's awaiters over Unity async operations (AsyncOperation, ResourceRequest, AssetBundle requests,
-// UnityWebRequestAsyncOperation) and ToUniTask(progress). A web request await never throws; callers read `result`.
+// UnityWebRequestAsyncOperation) and ToUniTask(progress). A web request that ends in an error makes the await throw UnityWebRequestException.
 using System;
 using System.Threading;
 using System.Threading.Tasks;
@@ -23,7 +23,9 @@ namespace Cysharp.Threading.Tasks
         public static UniTask<AssetBundle> ToUniTask(this AssetBundleCreateRequest op, IProgress<float> progress = null, PlayerLoopTiming timing = PlayerLoopTiming.Update,
             CancellationToken cancellationToken = default) => new UniTask<AssetBundle>(Watch(op, progress, cancellationToken).ContinueWith(_ => op.assetBundle, TaskContinuationOptions.ExecuteSynchronously));
         public static UniTask<UnityWebRequest> ToUniTask(this UnityWebRequestAsyncOperation op, IProgress<float> progress = null, PlayerLoopTiming timing = PlayerLoopTiming.Update,
-            CancellationToken cancellationToken = default) => new UniTask<UnityWebRequest>(Watch(op, progress, cancellationToken).ContinueWith(_ => op.webRequest, TaskContinuationOptions.ExecuteSynchronously));
+            CancellationToken cancellationToken = default) => new UniTask<UnityWebRequest>(Watch(op, progress, cancellationToken).ContinueWith(_ => op.webRequest.result is UnityWebRequest.Result.ConnectionError
+                or UnityWebRequest.Result.ProtocolError or UnityWebRequest.Result.DataProcessingError ? throw new UnityWebRequestException(op.webRequest) : op.webRequest,
+                TaskContinuationOptions.ExecuteSynchronously));
 
         // Reports the operation's progress about once a frame (16 ms) until it is done.
         static Task Watch(AsyncOperation op, IProgress<float> progress, CancellationToken ct)
@@ -40,6 +42,26 @@ namespace Cysharp.Threading.Tasks
                 }
                 await UniTask.SwitchToMainThread();
             }
+        }
+    }
+}
+
+namespace Cysharp.Threading.Tasks
+{
+    /// <summary>What awaiting a web request throws when it ends in a connection, protocol or data processing error.</summary>
+    public class UnityWebRequestException : Exception
+    {
+        public UnityWebRequest UnityWebRequest { get; }
+        public UnityWebRequest.Result Result { get; }
+        public string Error { get; }
+        public long ResponseCode { get; }
+
+        public UnityWebRequestException(UnityWebRequest request) : base(request.error)
+        {
+            UnityWebRequest = request;
+            Result = request.result;
+            Error = request.error;
+            ResponseCode = request.responseCode;
         }
     }
 }

@@ -52,6 +52,7 @@ namespace ARMazModule.Tests
             p.SignIn("alice");
             CreateModule(p, Good, UsesAmp);
             File.WriteAllText($"{ModuleSettings.Instance.ModulesExtPath()}/{Good}/extra.json", "{}");
+            File.WriteAllText($"{p.Root}/Assets/ModuleConfigAssetNotes.txt", "not a config"); // found by the name search too
             string asset = $"{p.Root}/Assets/Modules/{Good}/ModuleConfigAsset.asset";
             File.WriteAllText(asset, File.ReadAllText(asset).Replace("HandleOffset: {x: 0, y: 0, z: 0}", "HandleOffset: {x: 1.5, y: -2, z: 0}"));
             AssetDatabase.Refresh();

@@ -61,7 +61,7 @@ namespace ARMazModule.Tests
             Assert.Contains(p.PortalUrl + "/maps/sc-1/hall.glb", File.ReadAllText(MapDir + "/MapCnf.txt"));
             var node = Map().transform.Find("PointCloud").gameObject;
             foreach (var go in new[] { Map(), node })
-                Assert.Equal(HideFlags.NotEditable | HideFlags.HideInHierarchy, go.hideFlags);
+                Assert.Equal(HideFlags.NotEditable | HideFlags.HideInHierarchy | HideFlags.DontSaveInEditor, go.hideFlags);
             var materials = node.GetComponent<MeshRenderer>().sharedMaterials;
             Assert.NotEmpty(materials);
             Assert.All(materials, m => Assert.Equal("Shader Graphs/PointCloudMap", m.shader.name));
@@ -96,6 +96,17 @@ namespace ARMazModule.Tests
             MainThread.PumpFor(50);
             Assert.Null(Map());
             Assert.False(hide.enabledSelf);
+            Assert.False(PointCloudMapScene.IsShowMap);
+
+            // a second Show while the first still loads leaves one map; a file that does not load shows none
+            PointCloudMapScene.ShowMap("hall.glb");
+            PointCloudMapScene.ShowMap("hall.glb");
+            Assert.True(MainThread.PumpUntil(() => hide.enabledSelf, 10000));
+            MainThread.PumpFor(100);
+            Assert.Single(UnityEngine.SceneManagement.SceneManager.GetActiveScene().GetRootGameObjects(), g => g.name == MapRoot);
+            File.WriteAllText(MapDir + "/bad.glb", "not a glb");
+            PointCloudMapScene.ShowMap("bad.glb");
+            Assert.True(MainThread.PumpUntil(() => !hide.enabledSelf, 10000));
             Assert.False(PointCloudMapScene.IsShowMap);
         }
 

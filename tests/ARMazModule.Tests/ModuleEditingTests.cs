@@ -104,6 +104,13 @@ namespace ARMazModule.Tests
             Assert.False(UIDriver.IsShown(p.Find<VisualElement>("template_ve")));
             p.Click("import_btn");
             Assert.Contains(EditorHost.OpenWindows, w => w is DevSourceTemplateWindow);
+
+            // a saved template id that no entry has any more leaves the template empty
+            AssetDatabase.SaveAssets();
+            File.WriteAllText(Path.Combine(p.Root, Cfg), CfgText(p).Replace("TemplateTypeIdent: 90", "TemplateTypeIdent: 77"));
+            AssetDatabase.Refresh();
+            EditorHost.Select(AssetDatabase.LoadAssetAtPath<ModuleConfigScriptableObject>(Cfg));
+            Assert.Equal((-1, ""), (p.Find<DropdownField>("poitemplate_type").index, p.Find<TextField>("template_desc").value));
         }
 
         static byte[] Png(int w, int h)

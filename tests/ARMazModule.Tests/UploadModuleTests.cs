@@ -151,6 +151,7 @@ namespace ARMazModule.Tests
                 p.Set("module_field", id);
                 Assert.False(Shown(p, "sync_toggle") || Shown(p, "poi_panel"), id);
             }
+            Submit("未构建“Windows”平台amp包文件"); // the hidden sync toggle asks for no point
             p.Set("module_field", Cus);
             Assert.True(Shown(p, "sync_toggle") && Shown(p, "poi_panel"));
             p.Set("sync_toggle", "false");
@@ -191,14 +192,20 @@ namespace ARMazModule.Tests
             p.WaitForDialog("Windows平台文件上传失败");
             MainThread.PumpFor(300);
             Assert.Contains(EditorHost.OpenWindows, w => w is UploadModule);
+            Assert.True(p.Find<Button>("submit_btn").enabledSelf && p.Find<DropdownField>("project_field").enabledSelf); // ready to retry
+            storage.Refused = "/api/storage/sts"; // a refused upload signature fails the same way
+            p.Dialogs.Clear();
+            p.Click("submit_btn");
+            p.WaitForDialog("Windows平台文件上传失败");
             Assert.Null(p.Portal.ModuleRecord(Cus));
         }
 
-        // The portal's GET routes seen through a front whose storage answers every post with 403.
+        // The portal's GET routes seen through a front that answers every request to Refused (its storage) with 403.
         sealed class RefusingStorage : IDisposable
         {
             readonly HttpListener m_Listener = new();
             public readonly string Url;
+            public volatile string Refused = "/storage";
 
             public RefusingStorage(string portal)
             {
@@ -215,7 +222,7 @@ namespace ARMazModule.Tests
                         HttpListenerContext c;
                         try { c = m_Listener.GetContext(); } catch (Exception) { return; }
                         using var res = c.Response;
-                        if (c.Request.Url.AbsolutePath == "/storage") { res.StatusCode = 403; continue; }
+                        if (c.Request.Url.AbsolutePath == Refused) { res.StatusCode = 403; continue; }
                         var req = new HttpRequestMessage(HttpMethod.Get, portal + c.Request.RawUrl);
                         req.Headers.TryAddWithoutValidation("Authorization", c.Request.Headers["Authorization"]);
                         var answer = Http.Send(req);

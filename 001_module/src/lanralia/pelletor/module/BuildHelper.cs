@@ -211,9 +211,9 @@ namespace lanralia.pelletor.module
                     if (fileInfo.Extension == ".meta" || fileInfo.Extension == ".DS_Store")
                         continue;
                     // 设置AssetBundle包名称和后缀名
-                    int index = fileInfo.FullName.IndexOf("Assets");
+                    int index = fileInfo.FullName.IndexOf("Assets", Path.GetDirectoryName(Application.dataPath).Length);
                     // AssetImporter.GetAtPath takes a project-relative path, so the absolute path
-                    // is cut at the first "Assets" to get the "Assets/..." form.
+                    // is cut at the first "Assets" after the project folder to get the "Assets/..." form.
                     resAssetPath = fileInfo.FullName.Substring(index);
                     // 通过文件路径获取资源的Importer
                     AssetImporter assetImporter = AssetImporter.GetAtPath(resAssetPath);
@@ -359,7 +359,8 @@ namespace lanralia.pelletor.module
                 string source = AssetDatabase.GUIDToAssetPath(guid);
                 // 转换获取到的资源文件
                 ModuleConfigScriptableObject configAsset = AssetDatabase.LoadAssetAtPath<ModuleConfigScriptableObject>(source);
-                configs.Add(configAsset);
+                // The search is by name, so other assets whose names contain it load as null.
+                if (configAsset != null) configs.Add(configAsset);
             }
             return configs;
         }

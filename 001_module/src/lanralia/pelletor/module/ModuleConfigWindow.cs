@@ -80,11 +80,11 @@ namespace lanralia.pelletor.module
             else
             {
                 ModuleTemplateTypeEntry ent = ModuleTemplateDefine.TemplateTypeEntries.Find(x => x.TypeId == ttIdent);
-                // Find gives null when no entry has this TypeId, and reading ent's fields would
-                // then throw.
-                m_poiTemplateType.index = m_poiTemplateType.choices.IndexOf(ent.TemplateName);
-                m_paramFormat.value = ent.ParamFormat;
-                m_templateDesc.value = ent.Description;
+                // Find gives null when no entry has this TypeId; the dropdown is then left empty and
+                // the description fields cleared.
+                m_poiTemplateType.index = m_poiTemplateType.choices.IndexOf(ent?.TemplateName);
+                m_paramFormat.value = ent?.ParamFormat ?? "";
+                m_templateDesc.value = ent?.Description ?? "";
             }
 
             m_templateVE = root.Q<VisualElement>("template_ve");

@@ -65,7 +65,8 @@ namespace lanralia.pelletor.module.editor
         public static async UniTask<DevSourceTemplateData> GetDevSourceTemplates()
         {
             using var request = UnityWebRequest.Get(DevSourceTemplatesURL);
-            await request.SendWebRequest();
+            // A failed request makes the await throw; its result is checked below.
+            try { await request.SendWebRequest(); } catch (UnityWebRequestException) { }
 
             if (request.result != UnityWebRequest.Result.Success)
             {
@@ -86,7 +87,7 @@ namespace lanralia.pelletor.module.editor
         {
             using (UnityWebRequest request = UnityWebRequest.Get(url))
             {
-                await request.SendWebRequest();
+                try { await request.SendWebRequest(); } catch (UnityWebRequestException) { }
                 if (request.result != UnityWebRequest.Result.Success)
                 {
                     Debug.LogError("下载文件失败 " + url);

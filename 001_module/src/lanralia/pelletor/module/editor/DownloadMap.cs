@@ -167,7 +167,10 @@ namespace lanralia.pelletor.module.editor
             }, (downloadedInfo, list) =>
             {
                 // The index entry is written only from the completion callback, so a download that
-                // never completes leaves no entry and is retried on the next Show.
+                // never completes leaves no entry and is retried on the next Show. The index is read
+                // again first, so entries written by another download meanwhile are kept.
+                if (File.Exists(fullPath))
+                    localData = JsonConvert.DeserializeObject<LocalCacheData>(File.ReadAllText(fullPath)) ?? localData;
                 localData.Data.Add(new MapInfo()
                 {
                     FileName = downloadedInfo.GetFileName(),
@@ -175,8 +178,8 @@ namespace lanralia.pelletor.module.editor
                 });
 
                 var jsonStr = JsonConvert.SerializeObject(localData);
-                // The whole index is rewritten each time, replacing the file with the in-memory
-                // list read at the start of this call.
+                // The whole index is rewritten each time, replacing the file with the list read
+                // just above.
                 File.WriteAllText(fullPath, jsonStr);
                 
                 // The progress bar is cleared here, on completion; the progress callback
@@ -210,7 +213,7 @@ namespace lanralia.pelletor.module.editor
             // Clears the previous scene selection before the new scene list replaces the choices,
             // so an index from the old list cannot point into the new one.
             m_RadioButtonGroup.value = -1;
-            var spaceInfo = m_SpaceInfos.Find(e => e.spaceName.Equals(evt.newValue));
+            var spaceInfo = m_SpaceInfos?.Find(e => e.spaceName.Equals(evt.newValue));
             if (spaceInfo != null)
             {
                 NetResponseSceneInfos res = await NetHelper.RequestSceneList(spaceInfo.spaceId);

@@ -167,6 +167,7 @@ namespace lanralia.pelletor.module.editor
 
         private bool m_isUploading = false;
         private UnityWebRequest m_currentRequest;
+        private string m_error;
 
         public async UniTask Begin(NetMapInfo mapEntry, System.Action<float, string> onProgress,
             System.Action<NetMapInfo, List<string>> onFinish)
@@ -187,10 +188,10 @@ namespace lanralia.pelletor.module.editor
                 }
                 else
                 {
-                    // Send has already disposed the request here, so its code and error are read
-                    // from a disposed object.
+                    // Send has already disposed the request here, so its code and error come from
+                    // what Send kept of the failure.
                     Debug.LogError(
-                        $"下载文件网络请求失败，Code:{m_currentRequest.responseCode}\n {m_currentRequest.error}\n url:{mapEntry.fileUrl}\n filePath{fullPath}");
+                        $"下载文件网络请求失败，{m_error}\n url:{mapEntry.fileUrl}\n filePath{fullPath}");
                 }
             }
 
@@ -232,8 +233,10 @@ namespace lanralia.pelletor.module.editor
             {
                 var progress = Progress.Create<float>(value => { m_onProgress?.Invoke(value, fileName); });
                 m_currentRequest.downloadHandler = handler;
-                await m_currentRequest.SendWebRequest().ToUniTask(progress);
-                if (m_currentRequest.result == UnityWebRequest.Result.Success)
+                // A failed or aborted request makes the await throw; Stop() may have cleared the field.
+                try { await m_currentRequest.SendWebRequest().ToUniTask(progress); }
+                catch (UnityWebRequestException e) { m_error = $"Code:{e.ResponseCode}\n {e.Error}"; }
+                if (m_currentRequest?.result == UnityWebRequest.Result.Success)
                 {
                     m_onProgress?.Invoke(1f, fileName);
                     if (File.Exists(filePath))
@@ -267,7 +270,7 @@ namespace lanralia.pelletor.module.editor
         /// </summary>
         public static async UniTask<(bool, string)> UploadFile(STSData stsData, string fileFullPath)
         {
-            var form = new MultipartFormDataContent();
+            using var form = new MultipartFormDataContent();
             // The boundary is stored quoted by default. The quotes are stripped because some
             // servers reject a quoted boundary.
             var boundary = form.Headers.ContentType.Parameters.ElementAt(0).Value;
@@ -289,9 +292,9 @@ namespace lanralia.pelletor.module.editor
             // The file part must come last, since storage ignores form fields that follow it.
             form.Add(new ByteArrayContent(contents), quote("file"));
 
-            var httpClient = new HttpClient();
+            using var httpClient = new HttpClient();
 
-            var response = await httpClient.PostAsync(stsData.host, form);
+            using var response = await httpClient.PostAsync(stsData.host, form);
 
             if ((int)response.StatusCode == 200)
             {

@@ -498,7 +498,7 @@ namespace lanralia.pelletor.module.editor
 
         /// <summary>
         /// This returns 0 when the settings are complete; 1 means no module, 2 no project, and 3 a
-        /// missing space, scene or point while sync is on.
+        /// missing space, scene or point while sync is on for a module that can bind a point.
         /// </summary>
         private int CheckeSettingFull()
         {
@@ -510,7 +510,7 @@ namespace lanralia.pelletor.module.editor
             {
                 return 2;
             }
-            else if (m_SyncToggle.value && ((string.IsNullOrEmpty(m_SpaceField.value) || string.IsNullOrEmpty(m_SceneField.value)) || string.IsNullOrEmpty(m_PoiField.value)))
+            else if (m_AllowBindPoi && m_SyncToggle.value && ((string.IsNullOrEmpty(m_SpaceField.value) || string.IsNullOrEmpty(m_SceneField.value)) || string.IsNullOrEmpty(m_PoiField.value)))
             {
                 return 3;
             }
@@ -569,6 +569,7 @@ namespace lanralia.pelletor.module.editor
             {
                 EditorUtility.ClearProgressBar();
                 EditorUtility.DisplayDialog("错误!", "Windows平台文件上传失败，中断Module上传操作。", "确定");
+                SetLockUI(true);
                 return;
             }
 
@@ -584,6 +585,7 @@ namespace lanralia.pelletor.module.editor
             {
                 EditorUtility.ClearProgressBar();
                 EditorUtility.DisplayDialog("错误!", "Android平台文件上传失败，中断Module上传操作。", "确定");
+                SetLockUI(true);
                 return;
             }
 
@@ -598,6 +600,7 @@ namespace lanralia.pelletor.module.editor
                 {
                     EditorUtility.ClearProgressBar();
                     EditorUtility.DisplayDialog("错误!", "缩略图(封面图)文件上传失败，中断Module上传操作。", "确定");
+                    SetLockUI(true);
                     return;
                 }
 
@@ -650,6 +653,7 @@ namespace lanralia.pelletor.module.editor
             {
                 EditorUtility.DisplayDialog("错误!", "文件上传完后，存储Module配置失败。", "确定");
                 EditorUtility.ClearProgressBar();
+                SetLockUI(true);
                 return;
             }
 
@@ -665,6 +669,7 @@ namespace lanralia.pelletor.module.editor
                 {
                     EditorUtility.DisplayDialog("错误!", "更新Module数据到指定点位失败。", "确定");
                     EditorUtility.ClearProgressBar();
+                    SetLockUI(true);
                     return;
                 }
             }
@@ -683,13 +688,14 @@ namespace lanralia.pelletor.module.editor
         }
 
         /// <summary>
-        /// Item2 is non-null only when Item1 is true. It fails when either the storage upload or
-        /// the URL lookup fails.
+        /// Item2 is non-null only when Item1 is true. It fails when the upload signature request,
+        /// the storage upload or the URL lookup fails.
         /// </summary>
         private async UniTask<(bool, NetFileURL)> UploadFile(string fullPath)
         {
             //请求sts
             var sts = await NetHelper.RequestSTS();
+            if (sts.code != 1) return (false, null);
             var uploadResult = await NetDataUpload.UploadFile(sts.data, fullPath);
             if (uploadResult.Item1)
             {
