@@ -44,19 +44,20 @@ namespace lanralia.pelletor.module
         public static System.Collections.IEnumerator LoadBinaryFileCoroutine(string binaryFileName, System.Action<byte[]> binaryData)
         {
             string binaryFilePath = Path.Combine(Application.streamingAssetsPath, binaryFileName);
-            UnityWebRequest www = UnityWebRequest.Get(binaryFilePath);
-            
-            yield return www.SendWebRequest();
+            using (UnityWebRequest www = UnityWebRequest.Get(binaryFilePath))
+            {
+                yield return www.SendWebRequest();
 
-            if (www.result != UnityWebRequest.Result.Success)
-            {
-                LogD("Util:", "Failed to load binary file: " +www.error);
+                if (www.result != UnityWebRequest.Result.Success)
+                {
+                    LogD("Util:", "Failed to load binary file: " +www.error);
                 
-            }
-            else
-            {
-                binaryData(www.downloadHandler.data);
-                LogD("Util:", "读取文件成功");
+                }
+                else
+                {
+                    binaryData(www.downloadHandler.data);
+                    LogD("Util:", "读取文件成功");
+                }
             }
         }
         /// <summary>

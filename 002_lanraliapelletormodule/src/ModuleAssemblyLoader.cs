@@ -87,13 +87,14 @@ namespace lanralia.pelletor.module
                 {
                     filePath = "file://" + filePath;
 
-                    var req = UnityWebRequest.Get(filePath);
-
-                    await req.SendWebRequest();
-
-                    if (req.result == UnityWebRequest.Result.Success)
+                    using (var req = UnityWebRequest.Get(filePath))
                     {
-                        bytes = req.downloadHandler.data;
+                        await req.SendWebRequest();
+
+                        if (req.result == UnityWebRequest.Result.Success)
+                        {
+                            bytes = req.downloadHandler.data;
+                        }
                     }
                 }
             }

@@ -47,77 +47,92 @@ namespace lanralia.pelletor.module
             m_moduleInfos[id].Slim = new SemaphoreSlim(1, 1);
             await m_moduleInfos[id].Slim.WaitAsync();
 
-            // 获取 Module 配置文件
-            ModuleConfig config = ModulePackageManager.GetModuleConfig(moduleIdent);
-            // Every failure path below releases the semaphore but leaves the ModuleInfo in the
-            // dictionary with a null Module, so later opens of the same id are refused until Die
-            // removes it.
-            if (config == null)
+            ModuleEntry entry = null;
+            try
             {
-                Debug.LogError($"{TAG} 因Module({moduleIdent})的配置文件读取失败，将终止打开");
+                // 获取 Module 配置文件
+                ModuleConfig config = ModulePackageManager.GetModuleConfig(moduleIdent);
+                // Every failure path below releases the semaphore but leaves the ModuleInfo in the
+                // dictionary with a null Module, so later opens of the same id are refused until Die
+                // removes it.
+                if (config == null)
+                {
+                    Debug.LogError($"{TAG} 因Module({moduleIdent})的配置文件读取失败，将终止打开");
+                    m_moduleInfos[id].Slim.Release();
+                    return null;
+                }
+
+                // 获取 Module 入口主类Type
+                var mainClassType = await ModuleLoader.LoadModuleClassType(config);
+                if (mainClassType == null)
+                {
+                    Debug.LogError($"{TAG} 因Module({moduleIdent})的程序集中加载主类Class失败，将终止打开");
+                    m_moduleInfos[id].Slim.Release();
+                    return null;
+                }
+
+                // 获取 Module 的主预制件
+                var pfbInstance = await m_pool.GetObjectFromPool(config);
+                if (pfbInstance == null)
+                {
+                    Debug.LogError($"{TAG} 因Module({moduleIdent})的主预制件读取失败，将终止打开");
+                    m_moduleInfos[id].Slim.Release();
+                    return null;
+                }
+
+                // 设置 Module 的 id
+                entry = ModuleEntry.Factory(spaceTrans, pos, rot, scale);
+                entry.gameObject.name = config.ModuleName + "_" + config.Ident + "_" + id;
+
+                // new ModuleEntry()，运行 Module 主预制件的OnEnter方法
+                pfbInstance.transform.parent = entry.transform;
+                pfbInstance.transform.localPosition = Vector3.zero;
+                pfbInstance.transform.localRotation = Quaternion.identity;
+                pfbInstance.transform.localScale = Vector3.one;
+                pfbInstance.name = config.PrefabName ?? "";
+
+                // The hook runs inside Launch after the main script is added and before its enter
+                // method, so the injected fields are already set when OnEnter or OnEnterAsync runs.
+                if (!await entry.Launch(pfbInstance, mainClassType, para, config,
+                    () => BindVoluntaryDie(entry.ModuleMainScript, config, id, moduleIdent, dao)))
+                {
+                    UnityEngine.Object.Destroy(entry.gameObject);
+                    UnityEngine.Object.Destroy(pfbInstance);
+                    Debug.LogError($"{TAG} 因 {moduleIdent} 启动失败，终止打开 Module Poi");
+                    m_moduleInfos[id].Slim.Release();
+                    return null;
+                }
+
+                // 绑定事件
+                var eventMethod = entry.ModuleMainScript.GetType()
+                    .GetMethod("OnEvent", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+                // OnEvent is optional; if it exists it must match Action<EventBase>, otherwise
+                // CreateDelegate throws and the Open caller catches it.
+                if (eventMethod != null)
+                {
+                    var cb = (Action<EventBase>)eventMethod.CreateDelegate(typeof(Action<EventBase>), entry.ModuleMainScript);
+                    EventManager.Instance.RegisterObserver(id, cb);
+                }
+
+                // 赋值
+                m_moduleInfos[id].Module = entry;
+                m_moduleInfos[id].DieCallback = dieCallback;
+
+                // Released before the transform is set back because nothing after this touches shared
+                // module state.
                 m_moduleInfos[id].Slim.Release();
-                return null;
             }
-
-            // 获取 Module 入口主类Type
-            var mainClassType = await ModuleLoader.LoadModuleClassType(config);
-            if (mainClassType == null)
+            catch
             {
-                Debug.LogError($"{TAG} 因Module({moduleIdent})的程序集中加载主类Class失败，将终止打开");
+                // A step that throws (a broken assembly, an OnEvent of another signature) ends the
+                // open as the failures above do, so the semaphore and the entry are not left behind.
+                if (entry != null)
+                {
+                    UnityEngine.Object.Destroy(entry.gameObject);
+                }
                 m_moduleInfos[id].Slim.Release();
-                return null;
+                throw;
             }
-
-            // 获取 Module 的主预制件
-            var pfbInstance = await m_pool.GetObjectFromPool(config);
-            if (pfbInstance == null)
-            {
-                Debug.LogError($"{TAG} 因Module({moduleIdent})的主预制件读取失败，将终止打开");
-                m_moduleInfos[id].Slim.Release();
-                return null;
-            }
-
-            // 设置 Module 的 id
-            var entry = ModuleEntry.Factory(spaceTrans, pos, rot, scale);
-            entry.gameObject.name = config.ModuleName + "_" + config.Ident + "_" + id;
-
-            // new ModuleEntry()，运行 Module 主预制件的OnEnter方法
-            pfbInstance.transform.parent = entry.transform;
-            pfbInstance.transform.localPosition = Vector3.zero;
-            pfbInstance.transform.localRotation = Quaternion.identity;
-            pfbInstance.transform.localScale = Vector3.one;
-            pfbInstance.name = config.PrefabName ?? "";
-
-            // The hook runs inside Launch after the main script is added and before its enter
-            // method, so the injected fields are already set when OnEnter or OnEnterAsync runs.
-            if (!await entry.Launch(pfbInstance, mainClassType, para, config,
-                () => BindVoluntaryDie(entry.ModuleMainScript, config, id, moduleIdent, dao)))
-            {
-                UnityEngine.Object.Destroy(entry.gameObject);
-                UnityEngine.Object.Destroy(pfbInstance);
-                Debug.LogError($"{TAG} 因 {moduleIdent} 启动失败，终止打开 Module Poi");
-                m_moduleInfos[id].Slim.Release();
-                return null;
-            }
-
-            // 绑定事件
-            var eventMethod = entry.ModuleMainScript.GetType()
-                .GetMethod("OnEvent", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-            // OnEvent is optional; if it exists it must match Action<EventBase>, otherwise
-            // CreateDelegate throws and the Open caller catches it.
-            if (eventMethod != null)
-            {
-                var cb = (Action<EventBase>)eventMethod.CreateDelegate(typeof(Action<EventBase>), entry.ModuleMainScript);
-                EventManager.Instance.RegisterObserver(id, cb);
-            }
-
-            // 赋值
-            m_moduleInfos[id].Module = entry;
-            m_moduleInfos[id].DieCallback = dieCallback;
-
-            // Released before the transform is set back because nothing after this touches shared
-            // module state.
-            m_moduleInfos[id].Slim.Release();
 
             //重新设置Module的Transform
             entry.transform.parent = spaceTrans;
@@ -139,6 +154,13 @@ namespace lanralia.pelletor.module
             if (m_moduleInfos.TryGetValue(poiId, out ModuleInfo entryInfo))
             {
                 await entryInfo.Slim.WaitAsync();
+
+                // A VoluntaryDie of the same module that got the semaphore first has closed it.
+                if (!m_moduleInfos.TryGetValue(poiId, out ModuleInfo current) || current != entryInfo)
+                {
+                    entryInfo.Slim.Release();
+                    return;
+                }
 
                 m_moduleInfos.Remove(poiId);
                 if (entryInfo.Module != null)
@@ -210,6 +232,14 @@ namespace lanralia.pelletor.module
             if (m_moduleInfos.TryGetValue(id, out ModuleInfo moduleInfo))
             {
                 await moduleInfo.Slim.WaitAsync();
+
+                // Nothing is left to close when Die got the semaphore first, or when the module
+                // asked to exit during a spawn that then failed (no Module; Die removes the entry).
+                if (!m_moduleInfos.TryGetValue(id, out ModuleInfo current) || current != moduleInfo || moduleInfo.Module == null)
+                {
+                    moduleInfo.Slim.Release();
+                    return;
+                }
 
                 //重要！User主动发起让 Module 关闭的事件，把ModuleEngine中对应的Delegate自动销毁。
                 m_moduleInfos.Remove(id);

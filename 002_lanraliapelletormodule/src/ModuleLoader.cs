@@ -78,8 +78,7 @@ namespace lanralia.pelletor.module
             try
             {
                 // The count goes up before the await so a release during loading cannot unload the
-                // bundle; a null asset rolls it back. If the load throws, the count is not rolled
-                // back.
+                // bundle; a null asset or a throwing load rolls it back.
                 AddAssetRef(moduleIdent);
 
                 asset = await AMP.ResourceLoader.LoadAssetAsync<T>(moduleIdent, assetName);
@@ -97,6 +96,7 @@ namespace lanralia.pelletor.module
             {
                 Debug.LogError($"ModuleLoader 加载 moduleIdent={moduleIdent} assetbundle 时发生了错误！");
                 Debug.LogError(e);
+                SubAssetRef(moduleIdent);
             }
             finally
             {
@@ -164,16 +164,22 @@ namespace lanralia.pelletor.module
         private static SemaphoreSlim s_loadAssemblySlim = new SemaphoreSlim(1, 1); // 全局会进入，加入保护
         internal static async Task<Type> LoadModuleClassType(ModuleConfig cnf)
         {
-            // Release is not in a finally, so an exception from GetModuleMainClass leaves this
-            // semaphore held and blocks every later load.
+            // Released in a finally, so an exception from GetModuleMainClass (e.g. a broken
+            // assembly) reaches the caller without blocking every later load.
             await s_loadAssemblySlim.WaitAsync();
-            var mainClass = await ModuleAssemblyLoader.GetModuleMainClass(cnf);
-            if (mainClass == null)
+            try
             {
-                Debug.LogError($"{TAG} {cnf} 获取Module的Type({cnf.Namespace}.{cnf.ClassName})失败，请检查Module的程序集定义");
+                var mainClass = await ModuleAssemblyLoader.GetModuleMainClass(cnf);
+                if (mainClass == null)
+                {
+                    Debug.LogError($"{TAG} {cnf} 获取Module的Type({cnf.Namespace}.{cnf.ClassName})失败，请检查Module的程序集定义");
+                }
+                return mainClass;
             }
-            s_loadAssemblySlim.Release();
-            return mainClass;
+            finally
+            {
+                s_loadAssemblySlim.Release();
+            }
         }
     }
 }

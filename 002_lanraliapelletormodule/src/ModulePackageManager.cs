@@ -168,7 +168,7 @@ namespace lanralia.pelletor.module
                     path += "/iOS";
                     break;
                 case RuntimePlatform.Android:
-                    path += "/Mac";
+                    path += "/Android";
                     break;
                 case RuntimePlatform.WebGLPlayer:
                     break;

@@ -33,23 +33,29 @@ namespace lanralia.pelletor.module
 
             ObjectInfo info = null;
             GameObject instance = null;
-            if (m_objectPool.TryGetValue(cnf.Ident, out info))
+            try
             {
-                info.Count++;
-                instance = Object.Instantiate(info.Prefab);
-            }
-            else
-            {
-                var prefab = await ModuleLoader.LoadModuleMainPfb(cnf);
-                if (prefab != null)
+                if (m_objectPool.TryGetValue(cnf.Ident, out info))
                 {
-                    info = new ObjectInfo(prefab, LIFE, 1);
-                    m_objectPool.Add(cnf.Ident, info);
-                    instance = Object.Instantiate(prefab);
+                    info.Count++;
+                    instance = Object.Instantiate(info.Prefab);
+                }
+                else
+                {
+                    var prefab = await ModuleLoader.LoadModuleMainPfb(cnf);
+                    if (prefab != null)
+                    {
+                        info = new ObjectInfo(prefab, Time.time, 1);
+                        m_objectPool.Add(cnf.Ident, info);
+                        instance = Object.Instantiate(prefab);
+                    }
                 }
             }
+            finally
+            {
+                m_getObjPoolSlim.Release();
+            }
 
-            m_getObjPoolSlim.Release();
             return instance;
 
         }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Cysharp.Threading.Tasks;
 using GLTFast;
 using Newtonsoft.Json;
@@ -28,6 +29,8 @@ public class ModuleResourcesLoaderDefault : IResourceLoader
     private SortedDictionary<string, Texture2D> s_picturesCache = new SortedDictionary<string, Texture2D>();
 
     protected Dictionary<string, AssetBundle> s_assetBundles = new Dictionary<string, AssetBundle>();
+
+    private SemaphoreSlim m_bundleLoadSlim = new SemaphoreSlim(1, 1);
 
     /// <summary>
     /// Synchronous, uncached load. A null path returns null without touching the disk; a file that
@@ -57,6 +60,7 @@ public class ModuleResourcesLoaderDefault : IResourceLoader
     public async UniTask<GameObject> LoadModelAsync(string modelPath)
     {
         var reGame = default(GameObject);
+        var rootGameObj = default(GameObject);
         try
         {
             // Cache hit: clone the stored template so every caller can move or destroy its copy
@@ -70,21 +74,20 @@ public class ModuleResourcesLoaderDefault : IResourceLoader
 
             // The root is created before loading so the glTF scene has a parent to be instantiated
             // under and takes its name from the file.
-            var rootGameObj = new GameObject
+            rootGameObj = new GameObject
             {
                 name = Path.GetFileNameWithoutExtension(modelPath) + "-model"
             };
             var data = await File.ReadAllBytesAsync(modelPath);
             var gltf = new GltfImport();
-            // If LoadGltfBinary returns false the empty root still falls through, is cached and
-            // cloned, so callers get an object with no children.
-            if (await gltf.LoadGltfBinary(data, new Uri(modelPath)))
+            // A file that is not binary glTF, or a scene that gives no children, returns null and
+            // caches nothing; the root made for it is destroyed.
+            if (!await gltf.LoadGltfBinary(data, new Uri(modelPath)) ||
+                !await gltf.InstantiateMainSceneAsync(rootGameObj.transform) ||
+                rootGameObj.transform.childCount <= 0)
             {
-                if (!await gltf.InstantiateMainSceneAsync(rootGameObj.transform) ||
-                    rootGameObj.transform.childCount <= 0)
-                {
-                    return null;
-                }
+                Object.Destroy(rootGameObj);
+                return null;
             }
 
             // Eviction starts once more than five entries exist. SortedDictionary orders keys by
@@ -101,6 +104,12 @@ public class ModuleResourcesLoaderDefault : IResourceLoader
             // Deactivated before caching so the template stays hidden in the scene; each clone is
             // switched on on its own.
             rootGameObj.SetActive(false);
+            // A concurrent load of the same path may have cached its template meanwhile; that one
+            // is replaced and destroyed rather than left in the scene.
+            if (s_glbCache.TryGetValue(modelPath, out var older))
+            {
+                Object.Destroy(older);
+            }
             s_glbCache[modelPath] = rootGameObj;
 
             reGame = Object.Instantiate(rootGameObj);
@@ -110,6 +119,11 @@ public class ModuleResourcesLoaderDefault : IResourceLoader
         {
             Debug.LogError("ModuleResourcesLoader 加载GLB文件失败 " + modelPath);
             Debug.LogError(e);
+            // A root that never reached the cache (e.g. the file is missing) is not left behind.
+            if (rootGameObj != null && !s_glbCache.ContainsValue(rootGameObj))
+            {
+                Object.Destroy(rootGameObj);
+            }
         }
 
         return reGame;
@@ -125,17 +139,19 @@ public class ModuleResourcesLoaderDefault : IResourceLoader
         // that already has it is used as is.
         string audioUriPath = path.StartsWith("file://") ? path : ("file://" + path);
         AudioClip clip = null;
-        var www = UnityWebRequestMultimedia.GetAudioClip(audioUriPath,
-            AudioType.MPEG);
-        // A failed request makes the await throw; its result is checked below.
-        try { await www.SendWebRequest(); } catch (UnityWebRequestException) { }
-        if (www.result == UnityWebRequest.Result.Success)
+        using (var www = UnityWebRequestMultimedia.GetAudioClip(audioUriPath,
+            AudioType.MPEG))
         {
-            clip = DownloadHandlerAudioClip.GetContent(www);
-        }
-        else
-        {
-            Debug.LogError("ModuleResourcesLoader 加载音频(MP3)文件失败 " + path + " \n 错误：" + www.error);
+            // A failed request makes the await throw; its result is checked below.
+            try { await www.SendWebRequest(); } catch (UnityWebRequestException) { }
+            if (www.result == UnityWebRequest.Result.Success)
+            {
+                clip = DownloadHandlerAudioClip.GetContent(www);
+            }
+            else
+            {
+                Debug.LogError("ModuleResourcesLoader 加载音频(MP3)文件失败 " + path + " \n 错误：" + www.error);
+            }
         }
 
         return clip;
@@ -207,26 +223,36 @@ public class ModuleResourcesLoaderDefault : IResourceLoader
     {
         string ABName = ModuleConfig.ModuleBundleFileName(moduleIdent);
         AssetBundle ab = null;
-        if (s_assetBundles.TryGetValue(ABName, out ab))
+        // One load at a time, so a second request for a module whose bundle is still loading waits
+        // and then finds it in the map instead of loading the same file again.
+        await m_bundleLoadSlim.WaitAsync();
+        try
         {
-            Debug.Log("ModuleResourcesLoader AssetBundle文件已加载过，返回缓存即可:" + ABName + " ");
-        }
-        else
-        {
-            var path = ModulePackageManager.GetModuleAssetBundlePath(moduleIdent);
-            Debug.Log("ModuleResourcesLoader AssetBundle文件开始加载:" + path + " ");
-            ab = await AssetBundle.LoadFromFileAsync(path);
-            if (ab != null)
+            if (s_assetBundles.TryGetValue(ABName, out ab))
             {
-                // Only successful loads are cached, so a failed load is tried again on the next
-                // request.
-                s_assetBundles.Add(ABName, ab);
-                Debug.Log("ModuleResourcesLoader AssetBundle文件加载成功:" + path + " ");
+                Debug.Log("ModuleResourcesLoader AssetBundle文件已加载过，返回缓存即可:" + ABName + " ");
             }
             else
             {
-                Debug.LogError("ModuleResourcesLoader AssetBundle文件加载失败:" + path);
+                var path = ModulePackageManager.GetModuleAssetBundlePath(moduleIdent);
+                Debug.Log("ModuleResourcesLoader AssetBundle文件开始加载:" + path + " ");
+                ab = await AssetBundle.LoadFromFileAsync(path);
+                if (ab != null)
+                {
+                    // Only successful loads are cached, so a failed load is tried again on the next
+                    // request.
+                    s_assetBundles.Add(ABName, ab);
+                    Debug.Log("ModuleResourcesLoader AssetBundle文件加载成功:" + path + " ");
+                }
+                else
+                {
+                    Debug.LogError("ModuleResourcesLoader AssetBundle文件加载失败:" + path);
+                }
             }
+        }
+        finally
+        {
+            m_bundleLoadSlim.Release();
         }
 
         return ab;

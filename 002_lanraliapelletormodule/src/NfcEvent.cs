@@ -1,7 +1,7 @@
 namespace lanralia.pelletor.module
 {
     /// <summary>
-    /// ToString throws when data is null because it calls data.ToString().
+    /// ToString prints an unset data as empty.
     /// </summary>
     public class NfcEvent:EventBase
     {
@@ -11,7 +11,7 @@ namespace lanralia.pelletor.module
 
         public override string ToString()
         {
-            return "NfcEvent type:" + type + " data:" + data.ToString();
+            return "NfcEvent type:" + type + " data:" + data;
         }
     }
 }

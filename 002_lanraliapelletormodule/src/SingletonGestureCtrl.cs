@@ -53,6 +53,8 @@ public static class SingletonGestureCtrl
 
 		        s_rMeshRen.enabled = false;
 		        s_lMeshRen.enabled = false;
+                // Shows made before activation (or kept across Restore) take effect now.
+                CheckMesh();
             }
         }
 

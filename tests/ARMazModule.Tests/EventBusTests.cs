@@ -75,4 +75,8 @@ public class EventBusTests
             bus.UnRegisterObserver("bus-one");
         }
     }
+
+    [Fact]
+    public void NfcEventWithoutDataStillPrints() =>
+        Assert.Equal("NfcEvent type:tag data:", new NfcEvent { type = "tag" }.ToString());
 }

@@ -154,6 +154,16 @@ public class com_test_host : MonoBehaviour {
         return t.Result;
     }
 
+    // An editor module folder <root>/Modules/<sub><id>/<id> with the files the package check wants.
+    static string EditorModule(string id, string sub = "", string config = null)
+    {
+        var dir = Directory.CreateDirectory($"{s_root}/Modules/{sub}{id}/{id}").FullName;
+        foreach (var f in $"module_assembly_{id}.dll module_assetbundle_{id} module_assetbundle_{id}.manifest {id} {id}.manifest".Split(' '))
+            File.WriteAllText(Path.Combine(dir, f), "");
+        File.WriteAllText(dir + "/module_config.txt", config ?? $"{{\"Ident\":\"{id}\"}}");
+        return dir;
+    }
+
     static bool Logged(string line) { lock (Log) return Log.Contains(line); }
 
     static void Wait(string line, int ms = 5000) =>
@@ -184,6 +194,29 @@ public class com_test_host : MonoBehaviour {
         ModulePackageManager.LoadEditorModules();
         Assert.True(ModulePackageManager.IsEditorPacakge("t.ed"));
         Assert.Equal(ed, ModulePackageManager.GetModuleInstallDir("t.ed"));
+    }
+
+    [Fact]
+    public void OnAndroidEditorModulesComeFromTheAndroidFolder()
+    {
+        Host();
+        var dir = EditorModule("t.and", "Android/");
+        StandInPaths.Platform = RuntimePlatform.Android;
+        ModulePackageManager.LoadEditorModules();
+        StandInPaths.Platform = RuntimePlatform.LinuxPlayer;
+        Assert.Equal(dir, ModulePackageManager.GetModuleInstallDir("t.and"));
+    }
+
+    [Fact]
+    public void ABrokenModuleAssemblyFailsItsOpenYetItsCloseAndLaterOpensGoOn()
+    {
+        Host();
+        var dir = EditorModule("t.broken", config: "{\"Ident\":\"t.broken\",\"Namespace\":\"t\",\"ClassName\":\"broken\"}");
+        File.WriteAllText(dir + "/module_assembly_t.broken.dll", "not an assembly");
+        ModulePackageManager.LoadEditorModules();
+        Assert.False(Open("b1", null, ident: "t.broken"));
+        Assert.True(Close("b1"));
+        Assert.True(Open("b2", null) && Close("b2"));
     }
 
     [Fact]
@@ -250,21 +283,45 @@ public class com_test_host : MonoBehaviour {
         var again = AMP.ResourceLoader.LoadModelAsync(glb).GetAwaiter();
         Assert.True(MainThread.PumpUntil(() => again.IsCompleted, 5000));
         Assert.Equal("Box", again.GetResult().transform.GetChild(0).name);
+        var text = AMP.ResourceLoader.LoadModelAsync(AMP.ModulePackage.GetResourceFilePath(Id, "n.txt")).GetAwaiter();
+        Assert.True(MainThread.PumpUntil(() => text.IsCompleted, 5000));
+        Assert.Null(text.GetResult()); // not a GLB
         Assert.True(Close("r1"));
+    }
+
+    [Fact]
+    public void TwoAssetsOfOneModuleAskedForAtOnceBothArrive()
+    {
+        Host();
+        var dir = EditorModule("t.ab");
+        File.Copy(ModulePackageManager.GetModuleAssetBundlePath(Id), dir + "/module_assetbundle_t.ab", true);
+        ModulePackageManager.LoadEditorModules();
+        var loader = new ModuleResourcesLoaderDefault();
+        var a = loader.LoadAssetAsync<GameObject>("t.ab", Id).GetAwaiter();
+        var b = loader.LoadAssetAsync<GameObject>("t.ab", Id).GetAwaiter();
+        Assert.True(MainThread.PumpUntil(() => a.IsCompleted && b.IsCompleted, 5000));
+        Assert.True(a.GetResult() != null && b.GetResult() != null);
+        loader.UnloadAssetBundle("t.ab");
     }
 
     [Fact]
     public void GestureHandShowsWhileAModuleUsingItIsOpen()
     {
         Host();
-        SingletonGestureCtrl.Activate();
-        var hand = UnityEngine.SceneManagement.SceneManager.GetActiveScene().GetRootGameObjects().Last(g => g.name.StartsWith("Gesture"))
+        SkinnedMeshRenderer Hand() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().GetRootGameObjects().Last(g => g.name.StartsWith("Gesture"))
             .transform.Find("RKHand/LeftHandRender/RKHandVisual/Hand_L/base_Left").GetComponent<SkinnedMeshRenderer>();
+        SingletonGestureCtrl.Activate();
+        var hand = Hand();
         Assert.False(hand.enabled);
         Assert.True(Open("g1", null));
         Assert.True(hand.enabled);
         Assert.True(Close("g1"));
         Assert.False(hand.enabled);
+        SingletonGestureCtrl.Restore();
+        SingletonGestureCtrl.ShowHand("early"); // shown before the hand is activated
+        SingletonGestureCtrl.Activate();
+        Assert.True(Hand().enabled);
+        SingletonGestureCtrl.HideHand("early");
         SingletonGestureCtrl.Restore();
     }
 

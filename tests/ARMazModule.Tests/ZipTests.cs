@@ -29,6 +29,36 @@ public class ZipTests : IDisposable
         Assert.True(Directory.Exists(Path.Combine(output, "pkg", "sub", "empty")));
         Assert.Equal("{}", File.ReadAllText(Path.Combine(output, "top.json")));
         Assert.False(ZipWrapper.Zip(new[] { Path.Combine(dir, "missing") }, Path.Combine(dir, "bad.zip")));
+        Assert.False(File.Exists(Path.Combine(dir, "bad.zip"))); // no half-written archive left open
+    }
+
+    [Fact]
+    public void UnzipMakesTheFoldersOfNestedEntriesWithoutFolderEntries()
+    {
+        var ms = new MemoryStream();
+        using (var zs = new ZipOutputStream(ms) { IsStreamOwner = false })
+        {
+            zs.PutNextEntry(new ZipEntry("d/e/f.txt"));
+            zs.Write(new byte[] { 42 }, 0, 1);
+        }
+        var output = Path.Combine(dir, "nested");
+
+        Assert.True(ZipWrapper.UnzipBytes(ms.ToArray(), output));
+        Assert.Equal(new byte[] { 42 }, File.ReadAllBytes(Path.Combine(output, "d", "e", "f.txt")));
+    }
+
+    sealed class Failures : UnzipCallbackBase
+    {
+        public int Count;
+        public override void OnFinished(bool result) { if (!result) Count++; }
+    }
+
+    [Fact]
+    public void UnzipBytesOfACorruptArchiveFailsAndSaysSoOnce()
+    {
+        var callback = new Failures();
+        Assert.False(ZipWrapper.UnzipBytes(System.Text.Encoding.ASCII.GetBytes("this is not a zip archive"), Path.Combine(dir, "c"), null, callback));
+        Assert.Equal(1, callback.Count);
     }
 
     [Fact]

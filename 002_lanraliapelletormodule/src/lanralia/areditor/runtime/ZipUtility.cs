@@ -136,39 +136,52 @@ namespace lanralia.areditor.runtime
             // File.Create truncates an existing archive at this path before any source is checked.
             ZipOutputStream zipOutputStream = new ZipOutputStream(File.Create(zipFilePath));
 
-            // Level 6 sits in SharpZipLib's 0 to 9 range, trading speed against size.
-            zipOutputStream.SetLevel(6);
-
-            if (!string.IsNullOrEmpty(pwd)) { zipOutputStream.Password = pwd; }
-
-            for (int i = 0; i < filePaths.Length; i++)
+            try
             {
-                string path = filePaths[i];
+                // Level 6 sits in SharpZipLib's 0 to 9 range, trading speed against size.
+                zipOutputStream.SetLevel(6);
 
-                bool compressResult = false;
+                if (!string.IsNullOrEmpty(pwd)) { zipOutputStream.Password = pwd; }
 
-                // A path that is neither a directory nor a file leaves compressResult false and
-                // stops the whole archive.
-                if (Directory.Exists(path))
+                for (int i = 0; i < filePaths.Length; i++)
                 {
-                    compressResult = ZipDirectory(path, string.Empty, zipOutputStream, zipCallback);
+                    string path = filePaths[i];
+
+                    bool compressResult = false;
+
+                    // A path that is neither a directory nor a file leaves compressResult false and
+                    // stops the whole archive.
+                    if (Directory.Exists(path))
+                    {
+                        compressResult = ZipDirectory(path, string.Empty, zipOutputStream, zipCallback);
+                    }
+                    else if (File.Exists(path))
+                    {
+                        compressResult = ZipFile(path, string.Empty, zipOutputStream, zipCallback);
+                    }
+
+                    if (!compressResult)
+                    {
+                        if (zipCallback != null) { zipCallback.OnFinished(false); }
+
+                        return false;
+                    }
                 }
-                else if (File.Exists(path))
-                {
-                    compressResult = ZipFile(path, string.Empty, zipOutputStream, zipCallback);
-                }
 
-                if (!compressResult)
+                // Finish writes the central directory; without it the archive cannot be read back.
+                zipOutputStream.Finish();
+                zipOutputStream.Close();
+            }
+            finally
+            {
+                // A failed or broken-off archive is closed and removed rather than left open and
+                // half written.
+                if (!zipOutputStream.IsFinished)
                 {
-                    if (zipCallback != null) { zipCallback.OnFinished(false); }
-
-                    return false;
+                    zipOutputStream.Dispose();
+                    File.Delete(zipFilePath);
                 }
             }
-
-            // Finish writes the central directory; without it the archive cannot be read back.
-            zipOutputStream.Finish();
-            zipOutputStream.Close();
 
             if (zipCallback != null) { zipCallback.OnFinished(true); }
 
@@ -220,11 +233,19 @@ namespace lanralia.areditor.runtime
                 return false;
             }
 
-            bool result =  UnzipStream(new System.IO.MemoryStream(bytes), outputPath, password, callback);
-            
-            // UnzipStream has already reported failure through the callback, so on failure
-            // OnFinished(false) reaches it a second time.
-            if(!result && callback != null) callback.OnFinished(false);
+            bool result = false;
+            try
+            {
+                result = UnzipStream(new System.IO.MemoryStream(bytes), outputPath, password, callback);
+            }
+            catch (Exception ex)
+            {
+                UnityEngine.Debug.LogError("Unzip Error \n" + ex.ToString());
+
+                // UnzipStream reports the failures it returns through the callback itself; only a
+                // thrown one (a corrupt archive, a wrong password) is reported here.
+                if(!result && callback != null) callback.OnFinished(false);
+            }
 
             return result;
         }
@@ -290,6 +311,8 @@ namespace lanralia.areditor.runtime
                     {
                         try
                         {
+                            // Archives without folder entries still get each file's folder.
+                            Directory.CreateDirectory(Path.GetDirectoryName(filePath));
                             using (FileStream fileStream = File.Create(filePath))
                             {
                                 byte[] buffer = new byte[1024];
