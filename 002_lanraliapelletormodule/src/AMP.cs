@@ -62,21 +62,21 @@ public static class AMP
         /// filtered by either.
         /// </summary>
         private const string ArmazTag="ArmazUnity=====>";
-        private const string sprit = "   ";
+        private const string Separator = "   ";
 
         public static void LogD(string TAG, string msg)
         {
-            Debug.Log(ArmazTag+sprit+TAG+sprit+msg);
+            Debug.Log(ArmazTag+Separator+TAG+Separator+msg);
         }
 
         public static void LogE(string TAG, string msg)
         {
-            Debug.LogError(ArmazTag+sprit+TAG+sprit+msg);
+            Debug.LogError(ArmazTag+Separator+TAG+Separator+msg);
         }
 
         public static void LogW(string TAG, string msg)
         {
-            Debug.LogWarning(ArmazTag+sprit+TAG+sprit+msg);
+            Debug.LogWarning(ArmazTag+Separator+TAG+Separator+msg);
         }
     }
 }

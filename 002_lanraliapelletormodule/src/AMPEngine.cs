@@ -11,14 +11,12 @@ namespace lanralia.pelletor.module
     {
         public async System.Threading.Tasks.Task<bool> Close(string id)
         {
-            var res = await ModuleEngine.Close(id);
-            return res;
+            return await ModuleEngine.Close(id);
         }
 
         public async System.Threading.Tasks.Task<bool> Open(string id, string moduleIdent, Transform parent, Vector3 pos, Vector3 rot, Vector3 scale, object para, UnityAction<string> closeCallback, object dao)
         {
-            var res = await ModuleEngine.Open(id, moduleIdent, parent, pos, rot, scale, para, closeCallback, dao);
-            return res;
+            return await ModuleEngine.Open(id, moduleIdent, parent, pos, rot, scale, para, closeCallback, dao);
         }
     }
 

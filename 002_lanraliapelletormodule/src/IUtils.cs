@@ -26,7 +26,7 @@ namespace lanralia.pelletor.module
         /// The prefix is kept and joined with an underscore, e.g. "poi" becomes "poi_" followed by
         /// 32 hex digits.
         /// </summary>
-        public static string GetUUid(string str)=> $"{str}_{Guid.NewGuid():N}";
+        public static string GetUUid(string prefix)=> $"{prefix}_{Guid.NewGuid():N}";
 
         /// <summary>
         /// Uses local time for display, while GetCurrentTimeMilliseconds uses UTC, so the two
@@ -41,7 +41,7 @@ namespace lanralia.pelletor.module
         /// archive and cannot be read with file IO. The callback runs only on success, so a caller
         /// waiting on it gets nothing when loading fails.
         /// </summary>
-        public static System.Collections.IEnumerator LoadBinaryFileCoroutine(string binaryFileName, System.Action<byte[]> binaryData)
+        public static System.Collections.IEnumerator LoadBinaryFileCoroutine(string binaryFileName, System.Action<byte[]> onLoaded)
         {
             string binaryFilePath = Path.Combine(Application.streamingAssetsPath, binaryFileName);
             using (UnityWebRequest www = UnityWebRequest.Get(binaryFilePath))
@@ -55,7 +55,7 @@ namespace lanralia.pelletor.module
                 }
                 else
                 {
-                    binaryData(www.downloadHandler.data);
+                    onLoaded(www.downloadHandler.data);
                     LogD("Util:", "读取文件成功");
                 }
             }
@@ -85,17 +85,17 @@ namespace lanralia.pelletor.module
         /// A default argument of zero scale is replaced with one, so a caller cannot ask for a zero
         /// scale on purpose. Rotation is in Euler degrees.
         /// </summary>
-        public static GameObject CreateObject(string name,Transform parent,Vector3 position =default,Vector3 rotation = default,Vector3 scal = default)
+        public static GameObject CreateObject(string name,Transform parent,Vector3 position =default,Vector3 rotation = default,Vector3 scale = default)
         {
             position = position == default? Vector3.zero:position;
             rotation = rotation == default? Vector3.zero:rotation;
-            scal = scal == default? Vector3.one:scal;
+            scale = scale == default? Vector3.one:scale;
             var go = new GameObject(name);
             // Parent is set before the local values so that they are taken relative to the parent.
             go.transform.SetParent(parent);
             go.transform.localPosition =position;
             go.transform.localRotation = Quaternion.Euler(rotation);
-            go.transform.localScale =scal;
+            go.transform.localScale =scale;
             return go;
         }
         public static T AddComponentFromNewGameObject<T>(Transform parent) where T : Component
@@ -111,13 +111,13 @@ namespace lanralia.pelletor.module
         /// <summary>
         /// Unlike CreateObject, the vectors are used exactly as given, so a zero scale stays zero.
         /// </summary>
-        public static GameObject AddComponentFromNewGameObjectForType(Type type,Vector3 p,Vector3 r,Vector3 s,Transform transform)
+        public static GameObject AddComponentFromNewGameObjectForType(Type type,Vector3 position,Vector3 rotation,Vector3 scale,Transform parent)
         {
             var go = new GameObject(type.Name);
-            go.transform.SetParent(transform);
-            go.transform.localPosition =p;
-            go.transform.localRotation = Quaternion.Euler(r);
-            go.transform.localScale =s;
+            go.transform.SetParent(parent);
+            go.transform.localPosition =position;
+            go.transform.localRotation = Quaternion.Euler(rotation);
+            go.transform.localScale =scale;
             go.AddComponent(type);
             return go;
         }

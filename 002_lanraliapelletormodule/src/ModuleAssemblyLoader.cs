@@ -18,36 +18,36 @@ namespace lanralia.pelletor.module
         /// </summary>
         public static async UniTask<Type> GetModuleMainClass(ModuleConfig mc)
         {
-            var t = GetTypeFromAppDomin(mc.Namespace, mc.ClassName);
-            if (t == null)
+            var mainClass = GetTypeFromAppDomin(mc.Namespace, mc.ClassName);
+            if (mainClass == null)
             {
-                var rtn = await LoadAssemblyFromFile(mc.Ident);
+                var assembly = await LoadAssemblyFromFile(mc.Ident);
 
                 string searchClassName = mc.Namespace + "." + mc.ClassName;
                 try
                 {
-                    // If the assembly failed to load, rtn is null; the catch logs it and null is
+                    // If the assembly failed to load, assembly is null; the catch logs it and null is
                     // returned.
-                    t = rtn.GetType(searchClassName);
+                    mainClass = assembly.GetType(searchClassName);
                 }
                 catch (Exception ex)
                 {
                     Debug.LogError(ex);
                 }
             }
-            return t;
+            return mainClass;
         }
 
         private static Type GetTypeFromAppDomin(string spaceName, string className) {
-            var ays = AppDomain.CurrentDomain.GetAssemblies();
+            var assemblies = AppDomain.CurrentDomain.GetAssemblies();
 			string searchClassName = spaceName + "." + className;
-            Type t = null;
-            foreach(var s in ays)
+            Type type = null;
+            foreach(var assembly in assemblies)
             {
-                t = s.GetType(searchClassName);
-                if(t != null) break;
+                type = assembly.GetType(searchClassName);
+                if(type != null) break;
             }
-            return t;
+            return type;
         }
 
         private static async UniTask<Assembly> LoadAssemblyFromFile(string moduleIdent)

@@ -94,7 +94,7 @@ namespace lanralia.pelletor.module
                 // The hook runs inside Launch after the main script is added and before its enter
                 // method, so the injected fields are already set when OnEnter or OnEnterAsync runs.
                 if (!await entry.Launch(pfbInstance, mainClassType, para, config,
-                    () => BindVoluntaryDie(entry.ModuleMainScript, config, id, moduleIdent, dao)))
+                    () => InjectModuleFields(entry.ModuleMainScript, config, id, moduleIdent, dao)))
                 {
                     UnityEngine.Object.Destroy(entry.gameObject);
                     UnityEngine.Object.Destroy(pfbInstance);
@@ -187,7 +187,7 @@ namespace lanralia.pelletor.module
         /// is set only when it exists under that exact name and type; otherwise a warning is
         /// logged, and null values such as a missing dao are skipped.
         /// </summary>
-        private void BindVoluntaryDie(object obj, ModuleConfig config, string id, string moduleIdent, object dao)
+        private void InjectModuleFields(object obj, ModuleConfig config, string id, string moduleIdent, object dao)
         {
             void RequestExit() => VoluntaryDie(id);
             void SendEvent(int type, object data) => AMP.EventManager.SendEvent(
@@ -197,7 +197,7 @@ namespace lanralia.pelletor.module
 
             var items = new[]
             {
-                (RequestExitFieldName, typeof(UnityAction), (object)(UnityAction)RequestExit),
+                (RequestExitFieldName, typeof(UnityAction), (UnityAction)RequestExit),
                 ("DatabaseDao", typeof(DatabaseDao), dao),
                 ("Ident", typeof(string), moduleIdent),
                 ("Pid", typeof(string), id),

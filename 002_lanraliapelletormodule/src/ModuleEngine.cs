@@ -104,24 +104,24 @@ namespace lanralia.pelletor.module
             Debug.Log($"{TAG} 收到ARMaz关闭 Module 消息 id:{id}");
             try
             {
-                bool code = false;
+                bool closed = false;
 
                 // 1. 是否有管理，是否已经关闭,保护上层使用正常
                 if (s_moduleCtrl.CheckOwnModule(id))
                 {
                     await s_moduleCtrl.Die(id);
-                    code = true;
+                    closed = true;
                 }
 
                 //2. 关闭手模型
                 SingletonGestureCtrl.HideHand(id);
 
                 //3. 如果没有找到ModulePoi，也要关闭手，并且弹出警告
-                if(!code)
+                if(!closed)
                 {
                     Debug.LogError($"{TAG} 传入一个错误的 Module 实例 id({id}),无法执行关闭操作");
                 }
-                return code;
+                return closed;
             }
             catch (System.Exception e)
             {

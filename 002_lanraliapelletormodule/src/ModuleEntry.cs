@@ -41,15 +41,15 @@ namespace lanralia.pelletor.module
             m_config = cnf;
 
             // 将对应 Module 的入口脚本挂载在预制件上，并运行它的OnEnter()方法，同步执行
-            var mbb = pfbInstance.AddComponent(m_moduleType);
-            ModuleMainScript = mbb as MonoBehaviour;
+            var mainComponent = pfbInstance.AddComponent(m_moduleType);
+            ModuleMainScript = mainComponent as MonoBehaviour;
             if (ModuleMainScript != null)
             {
                 Debug.Log($"{TAG} 开始调用 {m_config} 的\"OnEnterAsync\"方法");
                 try
                 {
                     hook?.Invoke();
-                    if (!await RunEnterMethod(m_moduleType, mbb, new[] { param }))
+                    if (!await RunEnterMethod(m_moduleType, mainComponent, new[] { param }))
                     {
                         Debug.LogWarning($"{TAG} 调用 {m_config} 的 \"OnEnterAsync\"方法失败");
                         return false;

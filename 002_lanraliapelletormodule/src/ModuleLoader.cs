@@ -48,8 +48,7 @@ namespace lanralia.pelletor.module
         {
             if (s_assetReferences.ContainsKey(moduleIdent))
             {
-                int nowRef = s_assetReferences[moduleIdent] + 1;
-                s_assetReferences[moduleIdent] = nowRef;
+                s_assetReferences[moduleIdent] += 1;
             }
             else
             {

@@ -34,8 +34,8 @@ namespace lanralia.pelletor.module
 
             public string GetResourceFilePath(string resourceName)
             {
-                bool isAbs = Application.platform == RuntimePlatform.LinuxEditor || Application.platform == RuntimePlatform.WindowsEditor || Application.platform == RuntimePlatform.OSXEditor;
-                if (this.IsEditorPacakge && isAbs)
+                bool isEditor = Application.platform == RuntimePlatform.LinuxEditor || Application.platform == RuntimePlatform.WindowsEditor || Application.platform == RuntimePlatform.OSXEditor;
+                if (this.IsEditorPacakge && isEditor)
                 {
                     string extPath = ModuleSettings.Instance.ModulesExtPath();
                     return extPath + "/" + this.Ident + "/" + resourceName;
@@ -58,8 +58,7 @@ namespace lanralia.pelletor.module
             try
             {
                 await UniTask.SwitchToThreadPool();
-                string zipFilename = ampPath;
-                zipFile = new ZipFile(zipFilename);
+                zipFile = new ZipFile(ampPath);
 
                 config = ParseConfigJson(zipFile.GetEntry(ModuleConfig.ModuleConfigFileName()), zipFile);
 
@@ -192,14 +191,14 @@ namespace lanralia.pelletor.module
                 DirectoryInfo[] versions = module.GetDirectories(module.Name);
                 if (versions != null && versions.Length > 0)
                 {
-                    DirectoryInfo v = versions[0];
-                    if (!CheckPackage(v.FullName, v.Name))
+                    DirectoryInfo versionDir = versions[0];
+                    if (!CheckPackage(versionDir.FullName, versionDir.Name))
                     {
-                        Debug.LogError($"{TAG} Module package verification failed: {v.FullName}");
+                        Debug.LogError($"{TAG} Module package verification failed: {versionDir.FullName}");
                         continue;
                     }
 
-                    string configFilePath = Path.Combine(v.FullName, ModuleConfig.ModuleConfigFileName());
+                    string configFilePath = Path.Combine(versionDir.FullName, ModuleConfig.ModuleConfigFileName());
                     try
                     {
                         // 读取整个文件内容为一个字符串
@@ -213,14 +212,14 @@ namespace lanralia.pelletor.module
                         }
                         ModuleConfig config = JsonUtility.FromJson<ModuleConfig>(fileContent);
 
-                        string amaPath = Application.platform == RuntimePlatform.Android ? ModuleSettings.Instance.ModulesPath() : null;
+                        string ampPath = Application.platform == RuntimePlatform.Android ? ModuleSettings.Instance.ModulesPath() : null;
 
                         _packages[config.Ident] = new PackageInfo
                         {
                             Ident = config.Ident,
                             Config = config,
-                            AppDir = v.FullName,
-                            AmpPath = amaPath,
+                            AppDir = versionDir.FullName,
+                            AmpPath = ampPath,
                         };
 
 

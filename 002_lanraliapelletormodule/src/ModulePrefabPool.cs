@@ -83,7 +83,7 @@ namespace lanralia.pelletor.module
                     {
                         if (Time.time - item.Value.Timer > LIFE)
                         {
-                            m_tempList.Add(item.Key);
+                            m_expiredKeys.Add(item.Key);
                         }
                     }
                     else
@@ -92,7 +92,7 @@ namespace lanralia.pelletor.module
                     }
                 }
 
-                foreach (var key in m_tempList)
+                foreach (var key in m_expiredKeys)
                 {
                     //移除这个对象
                     m_objectPool.Remove(key);
@@ -100,13 +100,13 @@ namespace lanralia.pelletor.module
                     ModuleLoader.ARMazRelease(key);
                 }
 
-                m_tempList.Clear();
+                m_expiredKeys.Clear();
                 await System.Threading.Tasks.Task.Delay(3000);
             } while (!m_cts.IsCancellationRequested);
             Debug.Log($"{TAG} {m_name} 停止---对象池自动管理任务");
         }
 
-        private List<string> m_tempList = new List<string>();
+        private List<string> m_expiredKeys = new List<string>();
         private CancellationTokenSource m_cts;
 
         public class ObjectInfo

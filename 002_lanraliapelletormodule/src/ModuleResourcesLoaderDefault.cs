@@ -24,11 +24,11 @@ public class ModuleResourcesLoaderDefault : IResourceLoader
     /// Holds inactive template roots, one per model path; callers always get a fresh active clone,
     /// never the cached object itself.
     /// </summary>
-    private SortedDictionary<string, GameObject> s_glbCache = new SortedDictionary<string, GameObject>();
+    private SortedDictionary<string, GameObject> m_glbCache = new SortedDictionary<string, GameObject>();
 
-    private SortedDictionary<string, Texture2D> s_picturesCache = new SortedDictionary<string, Texture2D>();
+    private SortedDictionary<string, Texture2D> m_picturesCache = new SortedDictionary<string, Texture2D>();
 
-    protected Dictionary<string, AssetBundle> s_assetBundles = new Dictionary<string, AssetBundle>();
+    protected Dictionary<string, AssetBundle> m_assetBundles = new Dictionary<string, AssetBundle>();
 
     private SemaphoreSlim m_bundleLoadSlim = new SemaphoreSlim(1, 1);
 
@@ -59,17 +59,17 @@ public class ModuleResourcesLoaderDefault : IResourceLoader
     /// </summary>
     public async UniTask<GameObject> LoadModelAsync(string modelPath)
     {
-        var reGame = default(GameObject);
+        var clone = default(GameObject);
         var rootGameObj = default(GameObject);
         try
         {
             // Cache hit: clone the stored template so every caller can move or destroy its copy
             // without touching the shared one.
-            if (s_glbCache.ContainsKey(modelPath))
+            if (m_glbCache.ContainsKey(modelPath))
             {
-                reGame = Object.Instantiate(s_glbCache[modelPath]);
-                reGame.SetActive(true);
-                return reGame;
+                clone = Object.Instantiate(m_glbCache[modelPath]);
+                clone.SetActive(true);
+                return clone;
             }
 
             // The root is created before loading so the glTF scene has a parent to be instantiated
@@ -92,13 +92,13 @@ public class ModuleResourcesLoaderDefault : IResourceLoader
 
             // Eviction starts once more than five entries exist. SortedDictionary orders keys by
             // string, so First() drops the alphabetically smallest path, not the oldest entry.
-            if (s_glbCache.Count > 5)
+            if (m_glbCache.Count > 5)
             {
-                var firstKey = s_glbCache.Keys.First();
+                var firstKey = m_glbCache.Keys.First();
                 // The evicted template is destroyed because only the cache refers to it; clones
                 // already handed out are separate objects and stay alive.
-                Object.Destroy(s_glbCache[firstKey]);
-                s_glbCache.Remove(firstKey);
+                Object.Destroy(m_glbCache[firstKey]);
+                m_glbCache.Remove(firstKey);
             }
 
             // Deactivated before caching so the template stays hidden in the scene; each clone is
@@ -106,27 +106,27 @@ public class ModuleResourcesLoaderDefault : IResourceLoader
             rootGameObj.SetActive(false);
             // A concurrent load of the same path may have cached its template meanwhile; that one
             // is replaced and destroyed rather than left in the scene.
-            if (s_glbCache.TryGetValue(modelPath, out var older))
+            if (m_glbCache.TryGetValue(modelPath, out var older))
             {
                 Object.Destroy(older);
             }
-            s_glbCache[modelPath] = rootGameObj;
+            m_glbCache[modelPath] = rootGameObj;
 
-            reGame = Object.Instantiate(rootGameObj);
-            reGame.SetActive(true);
+            clone = Object.Instantiate(rootGameObj);
+            clone.SetActive(true);
         }
         catch (Exception e)
         {
             Debug.LogError("ModuleResourcesLoader 加载GLB文件失败 " + modelPath);
             Debug.LogError(e);
             // A root that never reached the cache (e.g. the file is missing) is not left behind.
-            if (rootGameObj != null && !s_glbCache.ContainsValue(rootGameObj))
+            if (rootGameObj != null && !m_glbCache.ContainsValue(rootGameObj))
             {
                 Object.Destroy(rootGameObj);
             }
         }
 
-        return reGame;
+        return clone;
     }
 
     /// <summary>
@@ -166,9 +166,9 @@ public class ModuleResourcesLoaderDefault : IResourceLoader
         Texture2D texture2D = null;
         if (!string.IsNullOrEmpty(path))
         {
-            if (s_picturesCache.ContainsKey(path))
+            if (m_picturesCache.ContainsKey(path))
             {
-                texture2D = s_picturesCache[path];
+                texture2D = m_picturesCache[path];
             }
             else
             {
@@ -186,13 +186,13 @@ public class ModuleResourcesLoaderDefault : IResourceLoader
                         // Same alphabetical eviction as the model cache, here after more than ten
                         // entries. The evicted texture is only dropped from the map and may still
                         // be in use by sprites.
-                        if (s_picturesCache.Count > 10)
+                        if (m_picturesCache.Count > 10)
                         {
-                            var firstKey = s_picturesCache.Keys.First();
-                            s_picturesCache.Remove(firstKey);
+                            var firstKey = m_picturesCache.Keys.First();
+                            m_picturesCache.Remove(firstKey);
                         }
 
-                        s_picturesCache[path] = texture2D;
+                        m_picturesCache[path] = texture2D;
                     }
                 }
             }
@@ -228,7 +228,7 @@ public class ModuleResourcesLoaderDefault : IResourceLoader
         await m_bundleLoadSlim.WaitAsync();
         try
         {
-            if (s_assetBundles.TryGetValue(ABName, out ab))
+            if (m_assetBundles.TryGetValue(ABName, out ab))
             {
                 Debug.Log("ModuleResourcesLoader AssetBundle文件已加载过，返回缓存即可:" + ABName + " ");
             }
@@ -241,7 +241,7 @@ public class ModuleResourcesLoaderDefault : IResourceLoader
                 {
                     // Only successful loads are cached, so a failed load is tried again on the next
                     // request.
-                    s_assetBundles.Add(ABName, ab);
+                    m_assetBundles.Add(ABName, ab);
                     Debug.Log("ModuleResourcesLoader AssetBundle文件加载成功:" + path + " ");
                 }
                 else
@@ -265,7 +265,7 @@ public class ModuleResourcesLoaderDefault : IResourceLoader
     {
         T item = default(T);
         AssetBundle assetBundle = await LoadAssetBundleAsync(moduleIdent);
-        if (!(assetBundle != null))
+        if (assetBundle == null)
         {
             return null;
         }
@@ -287,9 +287,9 @@ public class ModuleResourcesLoaderDefault : IResourceLoader
     /// </summary>
     public void UnloadAssetBundle(string moduleIdent) {
         string key = ModuleConfig.ModuleBundleFileName(moduleIdent);
-        if (s_assetBundles.TryGetValue(key, out AssetBundle value)) {
+        if (m_assetBundles.TryGetValue(key, out AssetBundle value)) {
             value.Unload(true);
-            s_assetBundles.Remove(key);
+            m_assetBundles.Remove(key);
         }
     }
 }

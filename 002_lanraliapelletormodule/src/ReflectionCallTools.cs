@@ -12,7 +12,7 @@ namespace lanralia.pelletor.module
     /// </summary>
     internal class ReflectionCallTools
     {
-        private static string NameSapce = "ARMaz.Runtime.EventTigger.TriggerManger";
+        private static string TriggerManagerTypeName = "ARMaz.Runtime.EventTigger.TriggerManger";
         /// <summary>
         /// Cached across calls and shared by all three entry points. The assembly itself is
         /// searched again on every call.
@@ -38,10 +38,10 @@ namespace lanralia.pelletor.module
             {
                 // If "Instance" is missing, instanceMethod stays null and this lookup repeats on
                 // each call, each time ending at the null-instance check below.
-                triggerManagerType = hotfixAssembly.GetType(NameSapce);
+                triggerManagerType = hotfixAssembly.GetType(TriggerManagerTypeName);
                 if (triggerManagerType == null)
                 {
-                    UnityEngine.Debug.LogError($"Type '{NameSapce}' not found.");
+                    UnityEngine.Debug.LogError($"Type '{TriggerManagerTypeName}' not found.");
                     return;
                 }
                 // Looks up "Instance" as a public static method, not a property, so a property
@@ -101,10 +101,10 @@ namespace lanralia.pelletor.module
 
             if (instanceMethod == null || triggerManagerType == null)
             {
-                triggerManagerType = hotfixAssembly.GetType(NameSapce);
+                triggerManagerType = hotfixAssembly.GetType(TriggerManagerTypeName);
                 if (triggerManagerType == null)
                 {
-                    UnityEngine.Debug.LogError($"Type '{NameSapce}' not found.");
+                    UnityEngine.Debug.LogError($"Type '{TriggerManagerTypeName}' not found.");
                     return;
                 }
                 instanceMethod = triggerManagerType.GetMethod(
@@ -160,10 +160,10 @@ namespace lanralia.pelletor.module
 
             if (instanceMethod == null || triggerManagerType == null)
             {
-                triggerManagerType = hotfixAssembly.GetType(NameSapce);
+                triggerManagerType = hotfixAssembly.GetType(TriggerManagerTypeName);
                 if (triggerManagerType == null)
                 {
-                    UnityEngine.Debug.LogError($"Type '{NameSapce}' not found.");
+                    UnityEngine.Debug.LogError($"Type '{TriggerManagerTypeName}' not found.");
                     return UniTask.CompletedTask;
                 }
                 instanceMethod = triggerManagerType.GetMethod(
@@ -176,7 +176,7 @@ namespace lanralia.pelletor.module
             if (triggerManagerInstance == null)
             {
                 Debug.LogError($"Failed to get TriggerManager instance.");
-                return UniTask.CompletedTask;;
+                return UniTask.CompletedTask;
             }
 
             // 4. 反射获取目标方法（仅查找public实例方法）
@@ -186,7 +186,7 @@ namespace lanralia.pelletor.module
             if (methodInfo == null)
             {
                 Debug.LogError($"Method '{methodName}' not found.");
-                return UniTask.CompletedTask;;
+                return UniTask.CompletedTask;
             }
 
             // 5. 调用方法并传入参数

@@ -12,12 +12,8 @@ public static class SingletonGestureCtrl
     /// Keeps a show count per source; the mesh stays visible while any count is above zero.
     /// </summary>
     private static Dictionary<string, int> s_ctrlSource = new Dictionary<string, int>();
-    /// <summary>
-    /// These constants hold paths crossed over with their names: the "right" path points to the
-    /// left hand.
-    /// </summary>
-    private const string m_rightHand= "RKHand/LeftHandRender/RKHandVisual/Hand_L/base_Left";
-    private const string m_leftHand= "RKHand/RightHandRender/RKHandVisual/Hand_R/base_right";
+    private const string LeftHandPath = "RKHand/LeftHandRender/RKHandVisual/Hand_L/base_Left";
+    private const string RightHandPath = "RKHand/RightHandRender/RKHandVisual/Hand_R/base_right";
 
     private static SkinnedMeshRenderer s_lMeshRen;
     private static SkinnedMeshRenderer s_rMeshRen;
@@ -44,12 +40,12 @@ public static class SingletonGestureCtrl
 
 		        m_gestGameObj.transform.SetPositionAndRotation(Vector3.zero, Quaternion.identity);
 
-                var rHand= m_gestGameObj.transform.Find(m_rightHand);
-                var lHand= m_gestGameObj.transform.Find(m_leftHand);
+                var lHand= m_gestGameObj.transform.Find(LeftHandPath);
+                var rHand= m_gestGameObj.transform.Find(RightHandPath);
 
                 // The renderers start disabled; only CheckMesh turns them on.
-                s_rMeshRen= rHand.GetComponent<SkinnedMeshRenderer>();
                 s_lMeshRen= lHand.GetComponent<SkinnedMeshRenderer>();
+                s_rMeshRen= rHand.GetComponent<SkinnedMeshRenderer>();
 
 		        s_rMeshRen.enabled = false;
 		        s_lMeshRen.enabled = false;

@@ -34,9 +34,9 @@ namespace lanralia.areditor.runtime
     {
         public override bool OnPreZip(ZipEntry entry)
         {
-            string isFileType = entry.IsFile ? "file" : "folder";
+            string entryKind = entry.IsFile ? "file" : "folder";
 
-            UnityEngine.Debug.Log("PreZip " + isFileType + ":" + entry.Name);
+            UnityEngine.Debug.Log("PreZip " + entryKind + ":" + entry.Name);
 
             return base.OnPreZip(entry);
         }
@@ -85,9 +85,9 @@ namespace lanralia.areditor.runtime
     {
         public override bool OnPreUnzip(ZipEntry entry)
         {
-            string isFileType = entry.IsFile ? "file" : "folder";
+            string entryKind = entry.IsFile ? "file" : "folder";
 
-            UnityEngine.Debug.Log("PreUnzip " + isFileType + ":" + entry.Name);
+            UnityEngine.Debug.Log("PreUnzip " + entryKind + ":" + entry.Name);
 
             return base.OnPreUnzip(entry);
         }
