@@ -26,9 +26,9 @@ namespace lanralia.pelletor.module.editor
             var projPath = Path.GetDirectoryName(Application.dataPath);
             projPath = projPath.Replace("\\", "/");
             var savePath = projPath + "/Temp/" + devSource.fileName;
-            var dowSucceed = await DownloadFile(savePath, devSource.downloadUrl);
+            var downloaded = await DownloadFile(savePath, devSource.downloadUrl);
 
-            if (!dowSucceed)
+            if (!downloaded)
                 return false;
             var backupRoot = projPath + "/Assets/Modules/Backup~";
             if (!Directory.Exists(backupRoot))
@@ -74,8 +74,7 @@ namespace lanralia.pelletor.module.editor
             }
 
             var body = request.downloadHandler.text;
-            var data = Newtonsoft.Json.JsonConvert.DeserializeObject<DevSourceTemplateData>(body);
-            return data;
+            return Newtonsoft.Json.JsonConvert.DeserializeObject<DevSourceTemplateData>(body);
         }
 
         /// <summary>
@@ -126,9 +125,9 @@ namespace lanralia.pelletor.module.editor
             sourcePath = sourcePath + "/" + Path.GetFileNameWithoutExtension(zipPath);
             var destPath = Application.dataPath + "/Modules/" + ident;
             CopyDirectory(sourcePath, destPath);
-            // Modif reads the config asset and asmdef from the extracted source but writes them
+            // ReplaceIdent reads the config asset and asmdef from the extracted source but writes them
             // into the destination, so both trees must hold the same layout.
-            Modif(sourcePath, destPath, IDENT_KEY, ident);
+            ReplaceIdent(sourcePath, destPath, IDENT_KEY, ident);
         }
 
         /// <summary>
@@ -138,10 +137,10 @@ namespace lanralia.pelletor.module.editor
         /// </summary>
         public static void ExportDevTemplate()
         {
-            List<ModuleConfigScriptableObject> cofnigList = GetModuleConfig();
+            List<ModuleConfigScriptableObject> configList = GetSelectedModuleConfigs();
             // Zero or several selected config assets are both rejected, since the export needs
             // exactly one identifier.
-            if (cofnigList.Count != 1)
+            if (configList.Count != 1)
             {
                 EditorUtility.DisplayDialog("错误！", "请先选择一个ModuleConfigAsset再执行本操作。", "确定");
                 return;
@@ -150,11 +149,11 @@ namespace lanralia.pelletor.module.editor
             var destPath = EditorUtility.OpenFolderPanel("选择文件夹", "", "");
             if (!Directory.Exists(destPath))
                 return;
-            ModuleConfigScriptableObject cnfgItem = cofnigList[0];
-            var sourcePath = Application.dataPath + "/Modules/" + cnfgItem.Ident;
-            destPath = destPath + "/" + cnfgItem.Ident;
+            ModuleConfigScriptableObject config = configList[0];
+            var sourcePath = Application.dataPath + "/Modules/" + config.Ident;
+            destPath = destPath + "/" + config.Ident;
             CopyDirectory(sourcePath, destPath);
-            Modif(sourcePath, destPath, cnfgItem.Ident, IDENT_KEY);
+            ReplaceIdent(sourcePath, destPath, config.Ident, IDENT_KEY);
             var callback = new ZipCallback();
             var succeed = ZipWrapper.Zip(new[] { destPath },
                 destPath + ".zip", "", callback);
@@ -174,11 +173,11 @@ namespace lanralia.pelletor.module.editor
         /// and contents, and C# source text matching &gt;("ident". The same routine serves import
         /// (key to ident) and export (ident to key).
         /// </summary>
-        private static void Modif(string sourceDir, string destDir, string oldIdent, string newIdent)
+        private static void ReplaceIdent(string sourceDir, string destDir, string oldIdent, string newIdent)
         {
             var srcCnfAsset = sourceDir + "/ModuleConfigAsset.asset";
             var destCnfAsset = destDir + "/ModuleConfigAsset.asset";
-            CnfAssetIdentToKey(srcCnfAsset, destCnfAsset, oldIdent, newIdent);
+            ReplaceIdentInConfigAsset(srcCnfAsset, destCnfAsset, oldIdent, newIdent);
 
             var sourceAsmdef = sourceDir + "/Main/Scripts/" + oldIdent + ".asmdef";
             var destAsmdef = destDir + "/Main/Scripts/" + newIdent + ".asmdef";
@@ -187,7 +186,7 @@ namespace lanralia.pelletor.module.editor
             var destAsmdefOld = destDir + "/Main/Scripts/" + oldIdent + ".asmdef";
             if (File.Exists(destAsmdefOld))
                 File.Delete(destAsmdefOld);
-            AsmdefIdentToKey(sourceAsmdef, destAsmdef, oldIdent, newIdent);
+            ReplaceIdentInAsmdef(sourceAsmdef, destAsmdef, oldIdent, newIdent);
 
             // Matches a generic call's closing angle bracket followed by a quoted string argument,
             // for example Get<T>("OldIdent". Bare mentions of the identifier elsewhere are left
@@ -228,37 +227,37 @@ namespace lanralia.pelletor.module.editor
             }
         }
 
-        private static List<ModuleConfigScriptableObject> GetModuleConfig()
+        private static List<ModuleConfigScriptableObject> GetSelectedModuleConfigs()
         {
-            var cofnigList = new List<ModuleConfigScriptableObject>();
-            var objArray = Selection.objects;
-            if (objArray != null && objArray.Length != 0)
+            var configList = new List<ModuleConfigScriptableObject>();
+            var selectedObjects = Selection.objects;
+            if (selectedObjects != null && selectedObjects.Length != 0)
             {
-                foreach (var obj in objArray)
+                foreach (var obj in selectedObjects)
                 {
-                    if (obj is ModuleConfigScriptableObject cofnigItem)
+                    if (obj is ModuleConfigScriptableObject config)
                     {
-                        cofnigList.Add(cofnigItem);
+                        configList.Add(config);
                     }
                 }
             }
 
-            return cofnigList;
+            return configList;
         }
 
         /// <summary>
         /// Only replaces lines with exactly four-space indentation and a trailing comma. An asmdef
         /// formatted any other way passes through unchanged.
         /// </summary>
-        private static void AsmdefIdentToKey(string sourcePath, string destPath, string oldIdent, string newIdent)
+        private static void ReplaceIdentInAsmdef(string sourcePath, string destPath, string oldIdent, string newIdent)
         {
             var text = File.ReadAllText(sourcePath);
-            var replace1 = "    \"name\": \"" + oldIdent + "\",";
-            var replace1New = "    \"name\": \"" + newIdent + "\",";
-            text = text.Replace(replace1, replace1New);
-            var replace2 = "    \"rootNamespace\": \"" + oldIdent + "\",";
-            var replace2New = "    \"rootNamespace\": \"" + newIdent + "\",";
-            text = text.Replace(replace2, replace2New);
+            var oldNameLine = "    \"name\": \"" + oldIdent + "\",";
+            var newNameLine = "    \"name\": \"" + newIdent + "\",";
+            text = text.Replace(oldNameLine, newNameLine);
+            var oldNamespaceLine = "    \"rootNamespace\": \"" + oldIdent + "\",";
+            var newNamespaceLine = "    \"rootNamespace\": \"" + newIdent + "\",";
+            text = text.Replace(oldNamespaceLine, newNamespaceLine);
             if (File.Exists(destPath)) File.Delete(destPath);
             File.WriteAllText(destPath, text);
         }
@@ -267,19 +266,19 @@ namespace lanralia.pelletor.module.editor
         /// Besides the identifier fields, it swaps one fixed script reference for another in the
         /// asset YAML. The two-space indentation must match the serialized asset exactly.
         /// </summary>
-        private static void CnfAssetIdentToKey(string sourcePath, string destPath, string oldIdent, string newIdent)
+        private static void ReplaceIdentInConfigAsset(string sourcePath, string destPath, string oldIdent, string newIdent)
         {
             var text = File.ReadAllText(sourcePath);
-            var replce1 = "  Ident: " + oldIdent;
-            var replce1New = "  Ident: " + newIdent;
-            text = text.Replace(replce1, replce1New);
-            var replce2 = "  ModuleName: " + oldIdent;
-            var replce2New = "  ModuleName: " + newIdent;
-            text = text.Replace(replce2, replce2New);
-            var replce3 = "  m_Script: {fileID: 11500000, guid: 30cfca7c4720b0948b21228dde99cd0c, type: 3}";
-            var replce3New =
+            var oldIdentLine = "  Ident: " + oldIdent;
+            var newIdentLine = "  Ident: " + newIdent;
+            text = text.Replace(oldIdentLine, newIdentLine);
+            var oldModuleNameLine = "  ModuleName: " + oldIdent;
+            var newModuleNameLine = "  ModuleName: " + newIdent;
+            text = text.Replace(oldModuleNameLine, newModuleNameLine);
+            var oldScriptLine = "  m_Script: {fileID: 11500000, guid: 30cfca7c4720b0948b21228dde99cd0c, type: 3}";
+            var newScriptLine =
                 "  m_Script: {fileID: -1752611503, guid: e4ebe69465c7d42f48cdc231527bc829, type: 3}";
-            text = text.Replace(replce3, replce3New);
+            text = text.Replace(oldScriptLine, newScriptLine);
             if (File.Exists(destPath)) File.Delete(destPath);
             File.WriteAllText(destPath, text);
         }

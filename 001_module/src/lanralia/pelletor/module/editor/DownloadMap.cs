@@ -160,7 +160,6 @@ namespace lanralia.pelletor.module.editor
             }
 
             NetDataDownload dataDownload = new NetDataDownload();
-            string sceneName = m_RadioButtonGroup.choices.ToArray()[m_RadioButtonGroup.value];
             await dataDownload.Begin(mapInfo, (p, body) =>
             {
                 EditorUtility.DisplayProgressBar("云端下载", body, p);

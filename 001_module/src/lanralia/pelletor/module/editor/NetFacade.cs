@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
@@ -24,10 +25,10 @@ namespace lanralia.pelletor.module.editor
                 var path = ModuleSettings.Instance.ModulePackagePath() + "/host.txt";
                 if (File.Exists(path))
                 {
-                    var read = File.ReadAllLines(path);
-                    if (read != null && read.Length > 0)
+                    var lines = File.ReadAllLines(path);
+                    if (lines != null && lines.Length > 0)
                     {
-                        return read[0];
+                        return lines[0];
                     }
                 }
 
@@ -165,7 +166,7 @@ namespace lanralia.pelletor.module.editor
         private System.Action<float, string> m_onProgress;
         private System.Action<NetMapInfo, List<string>> m_onFinish;
 
-        private bool m_isUploading = false;
+        private bool m_isDownloading = false;
         private UnityWebRequest m_currentRequest;
         private string m_error;
 
@@ -175,7 +176,7 @@ namespace lanralia.pelletor.module.editor
             m_MapInfo = mapEntry;
             m_onProgress = onProgress;
             m_onFinish = onFinish;
-            m_isUploading = true;
+            m_isDownloading = true;
             List<string> destFolders = new List<string>();
             if (!string.IsNullOrEmpty(mapEntry.fileUrl))
             {
@@ -199,7 +200,7 @@ namespace lanralia.pelletor.module.editor
             m_MapInfo = null;
             m_onProgress = null;
             m_onFinish = null;
-            m_isUploading = false;
+            m_isDownloading = false;
         }
 
         /// <summary>
@@ -208,7 +209,7 @@ namespace lanralia.pelletor.module.editor
         /// </summary>
         public void Stop()
         {
-            if (m_isUploading)
+            if (m_isDownloading)
             {
                 if (m_currentRequest != null && !m_currentRequest.isDone)
                 {
@@ -216,7 +217,7 @@ namespace lanralia.pelletor.module.editor
                     m_currentRequest = null;
                 }
 
-                m_isUploading = false;
+                m_isDownloading = false;
             }
         }
 
@@ -296,7 +297,7 @@ namespace lanralia.pelletor.module.editor
 
             using var response = await httpClient.PostAsync(stsData.host, form);
 
-            if ((int)response.StatusCode == 200)
+            if (response.StatusCode == HttpStatusCode.OK)
             {
                 Debug.Log("文件上传成功 " + fileFullPath);
                 Debug.Log("file key " + fileKey);
@@ -306,7 +307,7 @@ namespace lanralia.pelletor.module.editor
                 Debug.LogError("文件上传失败 " + fileFullPath);
             }
 
-            return ((int)response.StatusCode == 200, fileKey);
+            return (response.StatusCode == HttpStatusCode.OK, fileKey);
         }
 
         /// <summary>

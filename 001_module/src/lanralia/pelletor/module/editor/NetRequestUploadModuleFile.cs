@@ -28,9 +28,9 @@ namespace lanralia.pelletor.module.editor
         /// Template and Story modules both map to TEMPLATE. Any other ModuleType value
         /// leaves programType unchanged.
         /// </summary>
-        public void SetProgramType(ModuleType moduleTyep)
+        public void SetProgramType(ModuleType moduleType)
         {
-            switch (moduleTyep)
+            switch (moduleType)
             {
                 case ModuleType.Template:
                     programType = "TEMPLATE";

@@ -296,20 +296,16 @@ namespace lanralia.pelletor.module.editor
             }
         }
 
-        /// <summary>
-        /// isLock set to true enables the controls and false disables them, so SubmitUpload passes
-        /// false while it runs.
-        /// </summary>
-        private void SetLockUI(bool isLock)
+        private void SetUIEnabled(bool enabled)
         {
-            m_PoiPanel.SetEnabled(isLock);
-            m_ModuleField.SetEnabled(isLock);
-            m_ProjectField.SetEnabled(isLock);
-            m_SpaceField.SetEnabled(isLock);
-            m_SceneField.SetEnabled(isLock);
-            m_PoiField.SetEnabled(isLock);
-            m_SyncToggle.SetEnabled(isLock);
-            m_SubmitBtn.SetEnabled(isLock);
+            m_PoiPanel.SetEnabled(enabled);
+            m_ModuleField.SetEnabled(enabled);
+            m_ProjectField.SetEnabled(enabled);
+            m_SpaceField.SetEnabled(enabled);
+            m_SceneField.SetEnabled(enabled);
+            m_PoiField.SetEnabled(enabled);
+            m_SyncToggle.SetEnabled(enabled);
+            m_SubmitBtn.SetEnabled(enabled);
         }
 
         /// <summary>
@@ -346,16 +342,15 @@ namespace lanralia.pelletor.module.editor
         private GameObject GetModuleMainPrefab(ModuleConfigScriptableObject cnf)
         {
             var bundleName = ModuleConfig.ModuleBundleFileName(cnf.Ident);
-            var names      = UnityEditor.AssetDatabase.GetAssetPathsFromAssetBundle(bundleName);
-            foreach (var name in names)
+            var assetPaths = UnityEditor.AssetDatabase.GetAssetPathsFromAssetBundle(bundleName);
+            foreach (var assetPath in assetPaths)
             {
-                if (!name.EndsWith(".prefab")) continue;
+                if (!assetPath.EndsWith(".prefab")) continue;
 
-                var     fileName = Path.GetFileNameWithoutExtension(name);
+                var     fileName = Path.GetFileNameWithoutExtension(assetPath);
                 if (fileName == cnf.PrefabName)
                 {
-                    GameObject prefab = AssetDatabase.LoadAssetAtPath<GameObject>(name);
-                    return prefab;
+                    return AssetDatabase.LoadAssetAtPath<GameObject>(assetPath);
                 }
             }
 
@@ -542,7 +537,7 @@ namespace lanralia.pelletor.module.editor
 
         private async void SubmitUpload(string winPath, string androidPath, string thumbnailPath)
         {
-            SetLockUI(false);
+            SetUIEnabled(false);
 
             var isBindPoi = m_AllowBindPoi && m_SyncToggle.value;
             // The base count of 4 covers data preparation, the Windows upload, the Android upload
@@ -569,7 +564,7 @@ namespace lanralia.pelletor.module.editor
             {
                 EditorUtility.ClearProgressBar();
                 EditorUtility.DisplayDialog("错误!", "Windows平台文件上传失败，中断Module上传操作。", "确定");
-                SetLockUI(true);
+                SetUIEnabled(true);
                 return;
             }
 
@@ -585,7 +580,7 @@ namespace lanralia.pelletor.module.editor
             {
                 EditorUtility.ClearProgressBar();
                 EditorUtility.DisplayDialog("错误!", "Android平台文件上传失败，中断Module上传操作。", "确定");
-                SetLockUI(true);
+                SetUIEnabled(true);
                 return;
             }
 
@@ -600,7 +595,7 @@ namespace lanralia.pelletor.module.editor
                 {
                     EditorUtility.ClearProgressBar();
                     EditorUtility.DisplayDialog("错误!", "缩略图(封面图)文件上传失败，中断Module上传操作。", "确定");
-                    SetLockUI(true);
+                    SetUIEnabled(true);
                     return;
                 }
 
@@ -653,7 +648,7 @@ namespace lanralia.pelletor.module.editor
             {
                 EditorUtility.DisplayDialog("错误!", "文件上传完后，存储Module配置失败。", "确定");
                 EditorUtility.ClearProgressBar();
-                SetLockUI(true);
+                SetUIEnabled(true);
                 return;
             }
 
@@ -669,7 +664,7 @@ namespace lanralia.pelletor.module.editor
                 {
                     EditorUtility.DisplayDialog("错误!", "更新Module数据到指定点位失败。", "确定");
                     EditorUtility.ClearProgressBar();
-                    SetLockUI(true);
+                    SetUIEnabled(true);
                     return;
                 }
             }
@@ -684,7 +679,7 @@ namespace lanralia.pelletor.module.editor
             //完成
             Close();
 
-            SetLockUI(true);
+            SetUIEnabled(true);
         }
 
         /// <summary>
@@ -719,8 +714,7 @@ namespace lanralia.pelletor.module.editor
             var ret = await BuildHelper.BuildModulePackages(BuildTarget.Android, cnfs);
             if (!ret) return ret;
             
-            ret = await BuildHelper.BuildModulePackages(BuildTarget.StandaloneWindows64, cnfs);
-            return ret;
+            return await BuildHelper.BuildModulePackages(BuildTarget.StandaloneWindows64, cnfs);
         }
         
         void OnDestroy()
