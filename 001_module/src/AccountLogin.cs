@@ -135,7 +135,7 @@ public class AccountLogin : EditorWindow
     }
 
     /// <summary>
-    /// The token is saved before the administrator check because CheckeAnim sends its own request
+    /// The token is saved before the administrator check because CheckIsAdmin sends its own request
     /// after it; if the account is an administrator, both keys are removed again.
     /// </summary>
     private async UniTask RequestToken(string userName, string pwd, string orgCode)
@@ -146,8 +146,8 @@ public class AccountLogin : EditorWindow
             EditorPrefs.SetString("LANRALIA_USER_NAME", userName);
             EditorPrefs.SetString("LANRALIA_TOKEN", resData.data.accessToken.tokenValue);
 
-            var isAnim = await CheckeAnim();
-            if (isAnim)
+            var isAdmin = await CheckIsAdmin();
+            if (isAdmin)
             {
                 EditorUtility.DisplayDialog("错误！", "不能使用超管账号登录！", "确定");
 
@@ -181,7 +181,7 @@ public class AccountLogin : EditorWindow
     /// Returns true only when the detail request succeeds with adminFlag 1; a failed or null
     /// response counts as not an administrator.
     /// </summary>
-    private async UniTask<bool> CheckeAnim()
+    private async UniTask<bool> CheckIsAdmin()
     {
         NetResponseDetailInfo res = await NetHelper.RequestDetailInfo();
         if (res?.code == 1)
@@ -212,17 +212,17 @@ public class AccountLogin : EditorWindow
     }
 
     /// <summary>
-    /// Shows only the panel at index m (0 login, 1 organisation picker, 2 signed in); any other
+    /// Shows only the panel at that index (0 login, 1 organisation picker, 2 signed in); any other
     /// value hides all three.
     /// </summary>
-    private void SwitchVE(int m)
+    private void SwitchVE(int index)
     {
         VisualElement[] visuals = { m_LoginVE, m_SeleOrgVE, m_LoginStateVE };
 
         for (var i = 0; i < visuals.Length; i++)
         {
-            var t = i != m;
-            visuals[i].style.display = t ? DisplayStyle.None : DisplayStyle.Flex;
+            var hidden = i != index;
+            visuals[i].style.display = hidden ? DisplayStyle.None : DisplayStyle.Flex;
         }
     }
 }

@@ -41,12 +41,12 @@ public class BuildModuleWindow : EditorWindow
 
         // The dropdown holds one entry per module config in list order, plus an "All" entry at the
         // end, so index Count means all modules.
-        var langs = moduleConfigList.Select(it => it.Ident).ToList();
-        langs.Add("--- All ---");
+        var choices = moduleConfigList.Select(it => it.Ident).ToList();
+        choices.Add("--- All ---");
 
-        dropdownModuleField.choices = langs;
-        dropdownModuleField.index = langs.Count-1;
-        dropdownModuleField.value = langs[langs.Count - 1];
+        dropdownModuleField.choices = choices;
+        dropdownModuleField.index = choices.Count-1;
+        dropdownModuleField.value = choices[choices.Count - 1];
 
 
         Button buildBtn = root.Q<Button>("build_btn");

@@ -37,9 +37,7 @@ public class DevkitPanel : EditorWindow
         m_RefreshABBtn = root.Q<Button>("refresh_ab_btn");
         m_LoaFromABToggle = root.Q<Toggle>("load_from_ab_toggle");
 
-        // The key ends in a space; the same exact string is used when writing, so the two must
-        // stay identical.
-        m_LoaFromABToggle.value = EditorPrefs.GetBool("LOAD_FROM_ASSET_BUNDLE ");
+        m_LoaFromABToggle.value = EditorPrefs.GetBool(ModuleSettings.LoadFromAssetBundle);
         m_LoaFromABToggle.RegisterValueChangedCallback(OnLoadFromAssetBundleToggle);
 
         m_SaveCloudPoseBtn.clicked += OnSaveCloudPose;
@@ -68,8 +66,8 @@ public class DevkitPanel : EditorWindow
             return;
         }
 
-        PrefabInstanceStatus pis = PrefabUtility.GetPrefabInstanceStatus(go);
-        if(pis != PrefabInstanceStatus.Connected)
+        PrefabInstanceStatus instanceStatus = PrefabUtility.GetPrefabInstanceStatus(go);
+        if(instanceStatus != PrefabInstanceStatus.Connected)
         {
             EditorUtility.DisplayDialog("错误!", $"当前选择的不是Module的主预制件。", "确定");
             return;
@@ -103,8 +101,8 @@ public class DevkitPanel : EditorWindow
             return;
         }
 
-        bool select = EditorUtility.DisplayDialog("提示!", $"确定要保存点云空间姿态和预制件的修改吗？", "是", "否");
-        if(select)
+        bool confirmed = EditorUtility.DisplayDialog("提示!", $"确定要保存点云空间姿态和预制件的修改吗？", "是", "否");
+        if(confirmed)
         {
             // Instance overrides are applied first. The root transform is then written separately,
             // because applying an instance does not carry the root's position and rotation into
@@ -125,6 +123,6 @@ public class DevkitPanel : EditorWindow
 
     private void OnLoadFromAssetBundleToggle(ChangeEvent<bool> evt) 
     {
-        EditorPrefs.SetBool("LOAD_FROM_ASSET_BUNDLE ", evt.newValue);
+        EditorPrefs.SetBool(ModuleSettings.LoadFromAssetBundle, evt.newValue);
     }
 }

@@ -154,11 +154,11 @@ public class ModuleHandleEditor : Editor
 
     private void OnPrefabInstanceApplied(GameObject instance)
     {
-        ModuleHandle poiSceneHandle = target as ModuleHandle;
-        if (poiSceneHandle == null) return;
+        ModuleHandle moduleHandle = target as ModuleHandle;
+        if (moduleHandle == null) return;
         // Only applies to the object this editor inspects, because the event fires for every
         // applied prefab instance.
-        if (instance == poiSceneHandle.gameObject)
+        if (instance == moduleHandle.gameObject)
         {
             WriteConfieFile();
         }
@@ -233,7 +233,7 @@ public class ModuleHandleEditor : Editor
         {
             return;
         }
-        string deletePath = splitStr[0] + "/" + splitStr[1] + "/" + splitStr[2] + "/ModuleConfigAsset.asset";
-        m_ModuleConfig = AssetDatabase.LoadAssetAtPath<ModuleConfigScriptableObject>(deletePath);
+        string configAssetPath = splitStr[0] + "/" + splitStr[1] + "/" + splitStr[2] + "/ModuleConfigAsset.asset";
+        m_ModuleConfig = AssetDatabase.LoadAssetAtPath<ModuleConfigScriptableObject>(configAssetPath);
     }
 }

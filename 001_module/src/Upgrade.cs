@@ -6,7 +6,7 @@ using System.Collections.Generic;
 public static class Upgrade
 {
     //字符串替换
-    static void ReplaceInFiles(string folderPath, Dictionary<string, string> bodyDict)
+    static void ReplaceInFiles(string folderPath, Dictionary<string, string> replacements)
     {
         if (!Directory.Exists(folderPath))
         {
@@ -29,7 +29,7 @@ public static class Upgrade
                 // A failure on one file is logged and the others are still processed; a file may
                 // already be partly written if the error comes during the write.
                 string content = File.ReadAllText(file);
-                foreach (var kvp in bodyDict)
+                foreach (var kvp in replacements)
                 {
                     content = content.Replace(kvp.Key, kvp.Value);
                 }

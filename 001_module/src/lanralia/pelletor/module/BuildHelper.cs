@@ -87,13 +87,13 @@ namespace lanralia.pelletor.module
             try
             {
                 Debug.Log($"Build {bundleName} AssetBundle Start");
-                AssetBundleManifest m_AssetBundle = BuildPipeline.BuildAssetBundles(modulePath, assetBundles,
+                AssetBundleManifest manifest = BuildPipeline.BuildAssetBundles(modulePath, assetBundles,
                     BuildAssetBundleOptions.ChunkBasedCompression,
                     buildTarget);
                 Debug.Log($"Build {bundleName} AssetBundle End");
                 // BuildAssetBundles returns null when the build fails without throwing, so a null
                 // manifest counts as failure.
-                success = m_AssetBundle != null;
+                success = manifest != null;
             }
             catch (Exception e)
             {
@@ -496,8 +496,7 @@ namespace lanralia.pelletor.module
             if (!successCnf)
                 return false;
 
-            bool successAMP = BuildAMPFiles(moduleConfigScriptableObjects, modulesPath, packagePath);
-            return successAMP;
+            return BuildAMPFiles(moduleConfigScriptableObjects, modulesPath, packagePath);
         }
 
         /// <summary>
@@ -522,7 +521,7 @@ namespace lanralia.pelletor.module
                 default:
                     break;
             }
-            return $"{ModuleSettings.Instance.ModulesPath()}";
+            return ModuleSettings.Instance.ModulesPath();
         }
 
         /// <summary>
@@ -547,7 +546,7 @@ namespace lanralia.pelletor.module
                 default:
                     break;
             }
-            return $"{ModuleSettings.Instance.ModulePackagePath()}";
+            return ModuleSettings.Instance.ModulePackagePath();
         }
 
         /// <summary>

@@ -67,8 +67,7 @@ namespace lanralia.pelletor.module
         /// </summary>
         private async void Create(string ident)
         {
-            var valid = await this.IsValidIdent(ident);
-            if (valid)
+            if (await IsValidIdent(ident))
             {
                 CreateModule(ident);
             }
@@ -148,7 +147,7 @@ namespace lanralia.pelletor.module
                 Directory.CreateDirectory(resDirPath);
                 File.WriteAllText($"{resDirPath}/这里放所有美术资源.txt", "");
                 // 创建Pfb
-                string assetName = $"{ident}";
+                string assetName = ident;
                 // The GameObject exists only long enough to be saved as a prefab. It is destroyed
                 // right after, so no object is left in the open scene.
                 GameObject newGO = new GameObject(ident);

@@ -17,8 +17,7 @@ namespace lanralia.pelletor.module
             var bChecked = Menu.GetChecked(LoadFromMenuLabel);
             bChecked = !bChecked;
             Menu.SetChecked(LoadFromMenuLabel, bChecked);
-            // The key ends with a space; InitLoadModeSet must read exactly the same string.
-            EditorPrefs.SetBool("LOAD_FROM_ASSET_BUNDLE ", bChecked);
+            EditorPrefs.SetBool(ModuleSettings.LoadFromAssetBundle, bChecked);
         }
 
         /// <summary>
@@ -27,7 +26,7 @@ namespace lanralia.pelletor.module
         [MenuItem(LoadFromMenuLabel, true)]
         public static bool InitLoadModeSet()
         {
-            var bChecked = EditorPrefs.GetBool("LOAD_FROM_ASSET_BUNDLE ");
+            var bChecked = EditorPrefs.GetBool(ModuleSettings.LoadFromAssetBundle);
             Menu.SetChecked(LoadFromMenuLabel, bChecked);
             return true;
         }

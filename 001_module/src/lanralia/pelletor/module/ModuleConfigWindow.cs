@@ -70,8 +70,8 @@ namespace lanralia.pelletor.module
             
             // A value of 0 means no template is selected: the dropdown is left empty and the
             // description fields are cleared.
-            int ttIdent = m_so.FindProperty("TemplateTypeIdent").intValue;
-            if (ttIdent == 0)
+            int templateTypeId = m_so.FindProperty("TemplateTypeIdent").intValue;
+            if (templateTypeId == 0)
             {
                 m_poiTemplateType.index = -1;
                 m_paramFormat.value = "";
@@ -79,7 +79,7 @@ namespace lanralia.pelletor.module
             }
             else
             {
-                ModuleTemplateTypeEntry ent = ModuleTemplateDefine.TemplateTypeEntries.Find(x => x.TypeId == ttIdent);
+                ModuleTemplateTypeEntry ent = ModuleTemplateDefine.TemplateTypeEntries.Find(x => x.TypeId == templateTypeId);
                 // Find gives null when no entry has this TypeId; the dropdown is then left empty and
                 // the description fields cleared.
                 m_poiTemplateType.index = m_poiTemplateType.choices.IndexOf(ent?.TemplateName);
@@ -165,17 +165,17 @@ namespace lanralia.pelletor.module
             //检测
             string path = $"Assets/Modules/{m_identField.value}/Main/Res";
 
-            string tPath = EditorUtility.OpenFilePanel("请选择缩略图", path, "png,jpg,jpeg");
-            if (!string.IsNullOrEmpty(tPath))
+            string thumbnailPath = EditorUtility.OpenFilePanel("请选择缩略图", path, "png,jpg,jpeg");
+            if (!string.IsNullOrEmpty(thumbnailPath))
             {
                 // Changes an absolute path to a project-relative one: "<dataPath>/Modules/x.png"
                 // becomes "Assets/Modules/x.png". A file outside the project keeps its absolute
                 // path, so loading it gives null.
-                tPath = "Assets" + tPath.Replace(Application.dataPath, "").Replace("\\", "/");
-                m_thumbnailTex = AssetDatabase.LoadAssetAtPath<Texture2D>(tPath);
+                thumbnailPath = "Assets" + thumbnailPath.Replace(Application.dataPath, "").Replace("\\", "/");
+                m_thumbnailTex = AssetDatabase.LoadAssetAtPath<Texture2D>(thumbnailPath);
                 // Only the asset path is stored in the config; the texture is loaded again from
                 // that path each time the inspector opens.
-                m_so.FindProperty("ThumbnailPath").stringValue = tPath;
+                m_so.FindProperty("ThumbnailPath").stringValue = thumbnailPath;
                 m_so.ApplyModifiedProperties();
             }
         }
@@ -200,8 +200,7 @@ namespace lanralia.pelletor.module
         {
             // The index is found by name in the list built from enum names, so it lines up with
             // the enum's declaration order.
-            int idx = m_moduleTypeChoices.IndexOf(evt.newValue);
-            m_so.FindProperty("ModuleType").enumValueIndex = idx;
+            m_so.FindProperty("ModuleType").enumValueIndex = m_moduleTypeChoices.IndexOf(evt.newValue);
             m_so.ApplyModifiedProperties();
 
             if (evt.newValue.Equals(ModuleType.Template.ToString()))
@@ -217,9 +216,9 @@ namespace lanralia.pelletor.module
         {
             string ident = m_so.FindProperty("Ident").stringValue;
             // The enum cast assumes ModuleType's values match their declaration indexes.
-            ModuleType mt = (ModuleType)m_so.FindProperty("ModuleType").enumValueIndex;
+            ModuleType moduleType = (ModuleType)m_so.FindProperty("ModuleType").enumValueIndex;
 
-            DevSourceTemplateWindow.Show(ident, mt);
+            DevSourceTemplateWindow.Show(ident, moduleType);
         }
         
         private List<string> GetPoiTemplateChoices()
